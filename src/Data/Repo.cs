@@ -277,10 +277,10 @@ SELECT last_insert_rowid();", p, tx);
     }
 
     /// <summary>Depo bazında stok miktarı.</summary>
-    public static decimal StockOf(long productId, long warehouseId)
+    public static decimal StockOf(long productId, long? warehouseId = null)
     {
         using var cn = Db.Open();
-        return cn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(Qty),0) FROM StockMoves WHERE ProductId=@productId AND WarehouseId=@warehouseId", new { productId, warehouseId });
+        return cn.ExecuteScalar<decimal>("SELECT COALESCE(SUM(Qty),0) FROM StockMoves WHERE ProductId=@productId AND (@warehouseId IS NULL OR WarehouseId=@warehouseId)", new { productId, warehouseId });
     }
     public static List<StockMoveRow> StockMovesOf(long productId)
     {
@@ -688,7 +688,7 @@ WHERE m.DueDate IS NOT NULL AND date(m.DueDate) >= date(@today) AND a.Type >= 3 
         long DocCount, decimal CashTotal, decimal BankTotal, decimal Receivables, decimal Payables,
         long CriticalCount, long ProductCount,
         ChartBucket Bucket,
-        List<(DateTime Date, DateTime End, decimal Sales, decimal Purchases)> Series,
+        List<(DateTime From, DateTime To, decimal Sales, decimal Purchases)> Series,
         List<Document> Recent, List<Product> Critical, List<CashMove> UpcomingDue);
 
     /// <summary>Stok kartı detayı: hareket listesi.</summary>

@@ -42,7 +42,7 @@ LEFT JOIN Products p ON p.Id=l.ProductId LEFT JOIN Units u ON u.Id=l.UnitId WHER
         if (info.IsInvoice)
         {
             doc.Profile = "EARSIVFATURA"; // varsayılan: e-Arşiv (iade de fatura tipi)
-            doc.InvoiceTypeCode = type is DocType.SatisIade or DocType.AlisIadeFatura ? "IADE" : "SATIS";
+            doc.InvoiceTypeCode = type is DocType.SatisIadeFatura or DocType.AlisIadeFatura ? "IADE" : "SATIS";
             doc.Ettn = Guid.NewGuid().ToString().ToUpperInvariant();
         }
         if (info.IsDespatch) doc.Ettn = Guid.NewGuid().ToString().ToUpperInvariant();

@@ -31,7 +31,7 @@ namespace BelvoRo.Services
             // The document's own stylesheet wins; otherwise the default for e-archive or e-invoice
             // is used according to the profile.
             var xslt = (d.XsltId.HasValue ? Repo.Xslt(d.XsltId.Value) : null)
-                       ?? Repo.DefaultXslt(d.Profile == "EARSIVFATURA");
+                       ?? Repo.DefaultXslt(d.Profile == "EARSIVFATURA" ? 1 : 0);
             return UblBuilder.Build(d, lines, party ?? new Party(), xslt?.Content);
         }
 
@@ -39,7 +39,7 @@ namespace BelvoRo.Services
         {
             var d = DocumentService.Load(documentId).Doc;
             var xslt = (d.XsltId.HasValue ? Repo.Xslt(d.XsltId.Value) : null)
-                       ?? Repo.DefaultXslt(d.Profile == "EARSIVFATURA");
+                       ?? Repo.DefaultXslt(d.Profile == "EARSIVFATURA" ? 1 : 0);
             return XsltService.Transform(BuildUbl(documentId), xslt?.Content ?? XsltService.DefaultContent());
         }
 
@@ -59,7 +59,7 @@ namespace BelvoRo.Services
             if (!Lookups.Info(doc.DocType).IsInvoice)
                 return "Sadece faturalar gönderilebilir.";
 
-            if (doc.DocType is DocType.PurchaseInvoice or DocType.ImportInvoice)
+            if (doc.DocType is DocType.AlisFatura or DocType.SatisIadeFatura)
                 return "Gelen faturalar entegratöre gönderilmez.";
 
             if (party == null) return "Faturada cari seçili değil.";
@@ -99,7 +99,7 @@ namespace BelvoRo.Services
             // The status and message are stored for both success and failure, overwriting any
             // earlier send result.
             DocumentService.SetEStatus(documentId,
-                res.Success ? EStatus.Sent : EStatus.Failed, res.Message);
+                res.Success ? EStatus.Gonderildi : EStatus.Hata, res.Message);
             return res;
         }
 
@@ -211,7 +211,7 @@ namespace BelvoRo.Services
             return ToResult(r, "Fatura Uyumsoft'a iletildi.");
         }
 
-        public async Task<(bool isUser, string alias)?> QueryUserAsync(string vknTckn)
+        public async Task<(bool EInvoice, string? Alias)?> QueryUserAsync(string vknTckn)
         {
             var r = await CallAsync("IsEInvoiceUser", new XElement(Tns + "IsEInvoiceUser", UserInfo(),
                 new XElement(Tns + "vknTckn", vknTckn), new XElement(Tns + "alias", "")));
@@ -333,7 +333,7 @@ namespace BelvoRo.Services
             return new SendResult(ok, msg ?? (ok ? "Fatura Mysoft'a iletildi." : "Bilinmeyen hata"));
         }
 
-        public Task<(bool isUser, string alias)?> QueryUserAsync(string vknTckn)
-            => Task.FromResult<(bool, string)?>(null);
+        public Task<(bool EInvoice, string? Alias)?> QueryUserAsync(string vknTckn)
+            => Task.FromResult<(bool, string?)?>(null);
     }
 }

@@ -13,8 +13,8 @@ namespace BelvoRo.Services
         /// </summary>
         Task<SendResult> SendInvoiceAsync(Document doc, Party party, string ublXml);
         /// <summary>
-        /// Null means the lookup gave no answer, unlike a result with isEFatura false.
+        /// Null means the lookup gave no answer, unlike a result with EInvoice false.
         /// </summary>
-        Task<(bool isEFatura, string? title)?> QueryUserAsync(string vknTckn);
+        Task<(bool EInvoice, string? Alias)?> QueryUserAsync(string vknTckn);
     }
 }

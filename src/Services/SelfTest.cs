@@ -1,3 +1,4 @@
+using System.IO;
 using BelvoRo.Data;
 using BelvoRo.UI;
 using BelvoRo.Views;
@@ -230,8 +231,8 @@ public static class SelfTest
                 && LicenseInfo.StatusTextOf("limit", 3, 2) == "Kullanıcı limiti dolu (3/2)"
                 && LicenseInfo.StatusTextOf("limit") == "Kullanıcı limiti dolu"
                 && LicenseInfo.StatusTextOf("x") == "Bilinmiyor"
-                && new LicenseInfo("limit", "A", null, null, maxUsers: 1, activeUsers: 2, company: "Firma").StatusText == "Kullanıcı limiti dolu (2/1)"
-                && new LicenseInfo("active", "Lisanslı Kişi").Company == "Lisanslı Kişi");
+                && new LicenseInfo("limit", "A", null, null, MaxUsers: 1, UsersOnline: 2, CustomerTitle: "Firma").StatusText == "Kullanıcı limiti dolu (2/1)"
+                && new LicenseInfo("active", "Lisanslı Kişi", "", "").Company == "Lisanslı Kişi");
 
             // --- Raporlar ---
             ReportChecks(Check);

@@ -75,7 +75,9 @@ public static class Dialogs
         }
         ok.Click += (_, _) => TrySave();
         cancel.Click += (_, _) => Shell.Close(root, false);
-        root.PreviewKeyDown += (_, e) =>
+        // KeyDown bubbles, so controls that handle Enter themselves (barcode box, party picker)
+        // see it first and the root only gets an Enter they left unhandled.
+        root.KeyDown += (_, e) =>
         {
             // Enter saves, except in a multi-line TextBox, where it starts a new line, and in an
             // open ComboBox, where it commits the highlighted item.
@@ -86,11 +88,11 @@ public static class Dialogs
         return Shell.ShowAsync(root, title, width, subtitle: subtitle);
     }
 
-    public static TextBlock Text(string text, double size = 13, string brush = "TextPrimaryBrush",
+    public static TextBlock Text(string text, double fontSize = 13, string color = "TextPrimaryBrush",
         FontWeight? weight = null)
     {
-        var t = new TextBlock { Text = text, FontSize = size, FontWeight = weight ?? FontWeights.Normal };
-        t.SetResourceReference(TextBlock.ForegroundProperty, brush);
+        var t = new TextBlock { Text = text, FontSize = fontSize, FontWeight = weight ?? FontWeights.Normal };
+        t.SetResourceReference(TextBlock.ForegroundProperty, color);
         return t;
     }
 }

@@ -134,11 +134,11 @@ public sealed class GridPage : UserControl
     public object? Selected => _grid.SelectedItem;
     public string? SearchText => string.IsNullOrWhiteSpace(_search.Text) ? null : _search.Text;
 
-    public GridPage Col(string header, string path, double width = 0, string? format = null, bool right = false)
+    public GridPage Col(string header, string path, double w = 0, string? format = null, bool right = false)
     {
         var col = new DataGridTextColumn { Header = header, Binding = new Binding(path) { StringFormat = format } };
         // A width of zero or less gives a star column that shares the remaining space.
-        col.Width = width > 0 ? new DataGridLength(width) : new DataGridLength(1, DataGridLengthUnitType.Star);
+        col.Width = w > 0 ? new DataGridLength(w) : new DataGridLength(1, DataGridLengthUnitType.Star);
         if (right)
         {
             col.ElementStyle = Shell.Res<Style>("CellRight");
@@ -153,9 +153,9 @@ public sealed class GridPage : UserControl
     }
 
     /// <summary>Para sütunu; renkli olsun mu (+ yeşil, − kırmızı).</summary>
-    public GridPage Money(string header, string path, double width = 130, bool colored = false)
+    public GridPage Money(string header, string path, double w = 130, bool colored = false)
     {
-        Col(header, path, width, "N2", right: true);
+        Col(header, path, w, "N2", right: true);
         if (colored)
         {
             // The column just added by Col is always the last one, so indexing from the end finds
@@ -176,7 +176,7 @@ public sealed class GridPage : UserControl
         => Col(header, path, width, "dd.MM.yyyy");
 
     /// <summary>Evet/Hayır göstergesi (nokta simgesi ya da boş).</summary>
-    public GridPage Check(string header, string path, double width = 80)
+    public GridPage Check(string header, string path, double w = 80)
     {
         var tb = new FrameworkElementFactory(typeof(TextBlock));
         tb.SetBinding(TextBlock.TextProperty, new Binding(path) { Converter = new BoolTextConverter() });
@@ -185,7 +185,7 @@ public sealed class GridPage : UserControl
         _grid.Columns.Add(new DataGridTemplateColumn
         {
             Header = header,
-            Width = new DataGridLength(width),
+            Width = new DataGridLength(w),
             CellTemplate = new DataTemplate { VisualTree = tb },
         });
         return this;

@@ -393,7 +393,7 @@ public sealed class KolayTarih : UserControl
     {
         // Handlers are attached only while the popup is open and are removed when it closes. If
         // there is no window, no outside clicks are tracked.
-        _hookedWindow = Window.GetWindow(this);
+        _hookedWindow = System.Windows.Window.GetWindow(this);
         if (_hookedWindow == null) return;
         _hookedWindow.PreviewMouseDown += OnWindowMouseDown;
         _hookedWindow.Deactivated += OnWindowDeactivated;

@@ -51,7 +51,7 @@ public sealed class CashBookView : ContentControl
             .Col("Açıklama", nameof(CashMove.Description)).Col("Belge No", nameof(CashMove.DocNo), 110)
             .Col("Vade", nameof(CashMove.DueDate), 100, "dd.MM.yyyy")
             .Money("Giriş", nameof(CashMove.In), 120).Money("Çıkış", nameof(CashMove.Out), 120)
-            .Money("Bakiye", nameof(CashMove.RunningBalance), 130, emphasize: true)
+            .Money("Bakiye", nameof(CashMove.RunningBalance), 130, colored: true)
             .Load(_ => Repo.CashMoves(acc(), range.From, range.To))
             .OnEdit(async o =>
             {

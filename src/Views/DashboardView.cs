@@ -236,7 +236,8 @@ public sealed class DashboardView : ContentControl
             border.Cursor = Cursors.Hand;
             // Tiles without a target get no hand cursor and no click handler, like the
             // document-count tile.
-            border.MouseLeftButtonUp += (_, _) => Shell.Window.Select(navigate);
+            // "cashAccounts" Tanımlar sayfasının sekmesidir: sekme tercihi yazılır, sayfa açılır.
+            border.MouseLeftButtonUp += (_, _) => { if (navigate == "cashAccounts") Services.UserPrefs.Set("Tab.definitions", navigate); Shell.Window.Select(navigate == "cashAccounts" ? "definitions" : navigate); };
         }
         return border;
     }

@@ -62,7 +62,7 @@ public partial class DocumentEditor : UserControl
         Loaded += (_, _) => BarcodeBox.Focus();
     }
 
-    public static Task<bool> ShowAsync(DocType type, long? id)
+    public static Task<bool> ShowAsync(DocType type, long? id = null)
     {
         Document doc; List<DocumentLine> lines;
         if (id is { } i) (doc, lines) = DocumentService.Load(i);
@@ -199,7 +199,7 @@ public partial class DocumentEditor : UserControl
         // of the three standard profiles, so special profiles are never overwritten. Setting the
         // combo rather than the field raises Profile_Changed, which renumbers the document and
         // picks the XSLT.
-        if (_info.IsInvoice && _doc.EStatus is EStatus.None or EStatus.Hata
+        if (_info.IsInvoice && _doc.EStatus is EStatus.Yok or EStatus.Hata
             && _doc.DocType is DocType.SatisFatura or DocType.AlisIadeFatura
             && _doc.Profile is "TEMELFATURA" or "TICARIFATURA" or "EARSIVFATURA")
             ProfileCombo.SelectedValue = _party.IsEInvoice ? "TICARIFATURA" : "EARSIVFATURA";
@@ -365,13 +365,13 @@ public partial class DocumentEditor : UserControl
 
     void UpdateEStatus()
     {
-        var show = _info.IsInvoice && _doc.EStatus != EStatus.None;
+        var show = _info.IsInvoice && _doc.EStatus != EStatus.Yok;
         EStatusBadge.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         if (!show) return;
         EStatusText.Text = "e-Belge: " + _doc.EStatusText + (string.IsNullOrWhiteSpace(_doc.EMessage) ? "" : " — " + _doc.EMessage);
         var (bg, fg) = _doc.EStatus switch
         {
-            EStatus.Giden or EStatus.Nihai => ("SuccessBgBrush", "SuccessTextBrush"),
+            EStatus.Gonderildi or EStatus.Basarili => ("SuccessBgBrush", "SuccessTextBrush"),
             EStatus.Hata => ("DestructiveBgBrush", "DestructiveTextBrush"),
             _ => ("InfoBgBrush", "InfoTextBrush")
         };
@@ -388,7 +388,7 @@ public partial class DocumentEditor : UserControl
         if (Keyboard.FocusedElement is TextBox tb) tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         // Documents in Giden or Nihai status can't be saved again; the method returns false
         // without touching the store.
-        if (_doc.EStatus is EStatus.Giden or EStatus.Nihai) { ErrorText.Text = "Gönderilmiş e-belge değiştirilemez."; return false; }
+        if (_doc.EStatus is EStatus.Gonderildi or EStatus.Basarili) { ErrorText.Text = "Gönderilmiş e-belge değiştirilemez."; return false; }
         // The unit column only writes UnitId, so the UBL unit code is refreshed from it here. If
         // no unit matches, the code becomes null.
         foreach (var l in _lines) l.UnitCode = _units.FirstOrDefault(u => u.Id == l.UnitId)?.UblCode;
@@ -412,7 +412,7 @@ public partial class DocumentEditor : UserControl
     {
         // Sent documents skip Save, which would refuse them, and go straight to SendAsync, which
         // reports them as already sent.
-        if (_doc.EStatus is not (EStatus.Giden or EStatus.Nihai) && !Save()) return;
+        if (_doc.EStatus is not (EStatus.Gonderildi or EStatus.Basarili) && !Save()) return;
         // The editor closes only on a successful send.
         if (await SendAsync(_doc.Id)) Shell.Close(this, true);
         else
@@ -427,7 +427,7 @@ public partial class DocumentEditor : UserControl
 
     async void Preview_Click(object sender, RoutedEventArgs e)
     {
-        if (_doc.EStatus is not (EStatus.Giden or EStatus.Nihai) && !Save()) return;
+        if (_doc.EStatus is not (EStatus.Gonderildi or EStatus.Basarili) && !Save()) return;
         await PreviewAsync(_doc.Id);
     }
 
@@ -448,7 +448,7 @@ public partial class DocumentEditor : UserControl
     {
         var (doc, _) = DocumentService.Load(id);
         // A second send is refused before any provider call.
-        if (doc.EStatus is EStatus.Giden or EStatus.Nihai)
+        if (doc.EStatus is EStatus.Gonderildi or EStatus.Basarili)
         { await Shell.Alert("Zaten gönderildi", doc.No + " numaralı belge daha önce entegratöre iletildi.", Shell.Kind.Info); return false; }
         var provider = EInvoiceService.Provider;
         if (provider == null)

@@ -19,18 +19,18 @@ public static class Editors
     {
         var f = new FormBuilder(p);
         f.Section("Genel")
-            .Combo("Cari türü", nameof(Party.Kind), Lookups.PartyKinds)
-            .Text("Cari kodu", nameof(Party.Code), tip: "İsteğe bağlı")
-            .Switch("Şahıs (gerçek kişi)", nameof(Party.IsPerson))
-            .Switch("Aktif", nameof(Party.IsActive))
-            .Text("Unvan", nameof(Party.Title), 2)
+            .Combo("Cari türü", nameof(Data.Party.Kind), Lookups.PartyKinds)
+            .Text("Cari kodu", nameof(Data.Party.Code), hint: "İsteğe bağlı")
+            .Switch("Şahıs (gerçek kişi)", nameof(Data.Party.IsPerson))
+            .Switch("Aktif", nameof(Data.Party.IsActive))
+            .Text("Unvan", nameof(Data.Party.Title), 2)
             .When(() => !p.IsPerson)
-            .Text("Ad", nameof(Party.FirstName))
+            .Text("Ad", nameof(Data.Party.FirstName))
             .When(() => p.IsPerson)
-            .Text("Soyad", nameof(Party.LastName))
+            .Text("Soyad", nameof(Data.Party.LastName))
             .When(() => p.IsPerson)
-            .Text("VKN / TCKN", nameof(Party.TaxNo), tip: "10 hane VKN · 11 hane TCKN", maxLength: 11)
-            .Text("Vergi dairesi", nameof(Party.TaxOffice));
+            .Text("VKN / TCKN", nameof(Data.Party.TaxNo), hint: "10 hane VKN · 11 hane TCKN", maxLength: 11)
+            .Text("Vergi dairesi", nameof(Data.Party.TaxOffice));
 
         // e-Fatura mükellefiyet sorgusu
         var query = new System.Windows.Controls.Button
@@ -41,21 +41,21 @@ public static class Editors
             ToolTip = "Seçili entegratör üzerinden e-Fatura mükellefiyetini sorgular",
         };
         f.Section("e-Fatura")
-            .Switch("e-Fatura mükellefi", nameof(Party.IsEInvoice))
+            .Switch("e-Fatura mükellefi", nameof(Data.Party.IsEInvoice))
             .Custom(null, query)
-            .Text("Posta kutusu etiketi (alias)", nameof(Party.EInvoiceAlias), 2, tip: "urn:mail:defaultpk@firma.com.tr")
+            .Text("Posta kutusu etiketi (alias)", nameof(Data.Party.EInvoiceAlias), 2, hint: "urn:mail:defaultpk@firma.com.tr")
             .When(() => p.IsEInvoice);
         f.Section("İletişim & Adres")
-            .Text("Telefon", nameof(Party.Phone))
-            .Text("E-posta", nameof(Party.Email))
-            .Text("Adres", nameof(Party.Address), 2)
-            .Text("İlçe", nameof(Party.District))
-            .Text("İl", nameof(Party.City))
-            .Text("Ülke", nameof(Party.Country))
-            .Text("Posta kodu", nameof(Party.PostalCode))
-            .Text("Web sitesi", nameof(Party.Web))
-            .Text("IBAN", nameof(Party.Iban))
-            .Multiline("Not", nameof(Party.Note));
+            .Text("Telefon", nameof(Data.Party.Phone))
+            .Text("E-posta", nameof(Data.Party.Email))
+            .Text("Adres", nameof(Data.Party.Address), 2)
+            .Text("İlçe", nameof(Data.Party.District))
+            .Text("İl", nameof(Data.Party.City))
+            .Text("Ülke", nameof(Data.Party.Country))
+            .Text("Posta kodu", nameof(Data.Party.PostalCode))
+            .Text("Web sitesi", nameof(Data.Party.Web))
+            .Text("IBAN", nameof(Data.Party.Iban))
+            .Multiline("Not", nameof(Data.Party.Note));
 
         // Attached after the form is built; the handler changes p directly, and the message asks
         // for a reopen because the shown fields may not reflect the change.
@@ -117,17 +117,17 @@ public static class Editors
     public static Task<bool> CashAccount(CashAccount a)
     {
         var f = new FormBuilder(a);
-        f.Combo("Hesap türü", nameof(CashAccount.Type), Lookups.CashTypes)
-            .Text("Kod", nameof(CashAccount.Code))
-            .Text("Hesap adı", nameof(CashAccount.Name), 2, required: true)
-            .Combo("Para birimi", nameof(CashAccount.Currency), Lookups.Currencies.Select(c => new Option(c, c)).ToList())
-            .Number("Açılış bakiyesi", nameof(CashAccount.OpeningBalance))
-            .Text("Banka adı", nameof(CashAccount.BankName)).When(() => a.Type is CashAccountType.Banka or CashAccountType.PosBankasi or CashAccountType.KendiCekimiz)
-            .Text("Şube", nameof(CashAccount.Branch)).When(() => a.Type is CashAccountType.Banka or CashAccountType.PosBankasi or CashAccountType.KendiCekimiz)
-            .Text("Hesap no", nameof(CashAccount.AccountNo)).When(() => a.Type is CashAccountType.Banka or CashAccountType.PosBankasi or CashAccountType.KendiCekimiz)
-            .Text("IBAN", nameof(CashAccount.Iban), tip: "TR00 0000 0000 0000 0000 0000 00", maxLength: 34).When(() => a.Type is CashAccountType.Banka or CashAccountType.PosBankasi or CashAccountType.KendiCekimiz)
-            .Multiline("Not", nameof(CashAccount.Note))
-            .Switch("Aktif", nameof(CashAccount.IsActive));
+        f.Combo("Hesap türü", nameof(Data.CashAccount.Type), Lookups.CashTypes)
+            .Text("Kod", nameof(Data.CashAccount.Code))
+            .Text("Hesap adı", nameof(Data.CashAccount.Name), 2, required: true)
+            .Combo("Para birimi", nameof(Data.CashAccount.Currency), Lookups.Currencies.Select(c => new Option(c, c)).ToList())
+            .Number("Açılış bakiyesi", nameof(Data.CashAccount.OpeningBalance))
+            .Text("Banka adı", nameof(Data.CashAccount.BankName)).When(() => a.Type is CashAccountType.Banka or CashAccountType.KrediKarti or CashAccountType.KendiCekimiz)
+            .Text("Şube", nameof(Data.CashAccount.Branch)).When(() => a.Type is CashAccountType.Banka or CashAccountType.KrediKarti or CashAccountType.KendiCekimiz)
+            .Text("Hesap no", nameof(Data.CashAccount.AccountNo)).When(() => a.Type is CashAccountType.Banka or CashAccountType.KrediKarti or CashAccountType.KendiCekimiz)
+            .Text("IBAN", nameof(Data.CashAccount.Iban), hint: "TR00 0000 0000 0000 0000 0000 00", maxLength: 34).When(() => a.Type is CashAccountType.Banka or CashAccountType.KrediKarti or CashAccountType.KendiCekimiz)
+            .Multiline("Not", nameof(Data.CashAccount.Note))
+            .Switch("Aktif", nameof(Data.CashAccount.IsActive));
         return Dialogs.EditAsync(a.Id == 0 ? "Yeni Kasa / Banka Hesabı" : a.Name, f, () =>
         {
             if (!string.IsNullOrWhiteSpace(a.Iban))
@@ -173,18 +173,18 @@ public static class Editors
         var kinds = new[] { CashMoveKind.Tahsilat, CashMoveKind.Odeme, CashMoveKind.Gelir, CashMoveKind.Gider, CashMoveKind.Virman }
             .Select(k => new Option(k, Lookups.CashMoveKindName(k))).ToList();
         var f = new FormBuilder(m);
-        f.Combo("İşlem", nameof(CashMove.Kind), kinds)
-            .Date("Tarih", nameof(CashMove.Date))
-            .Combo("Hesap", nameof(CashMove.AccountId), accounts, "Display", "Id", 2, true)
-            .Combo("Hedef hesap", nameof(CashMove.TargetAccountId), accounts, "Display", "Id", 2).When(() => m.Kind == CashMoveKind.Virman)
-            .PartyPick("Cari", nameof(CashMove.PartyId), () => m.Kind == CashMoveKind.Odeme ? PartyKind.Tedarikci : PartyKind.Musteri, 2).When(() => m.Kind is CashMoveKind.Tahsilat or CashMoveKind.Odeme)
-            .Number("Tutar", nameof(CashMove.Amount))
-            .Text("Belge / makbuz no", nameof(CashMove.DocNo))
-            .Date("Vade tarihi", nameof(CashMove.DueDate))
+        f.Combo("İşlem", nameof(Data.CashMove.Kind), kinds)
+            .Date("Tarih", nameof(Data.CashMove.Date))
+            .Combo("Hesap", nameof(Data.CashMove.AccountId), accounts, "Display", "Id", 2, true)
+            .Combo("Hedef hesap", nameof(Data.CashMove.TargetAccountId), accounts, "Display", "Id", 2).When(() => m.Kind == CashMoveKind.Virman)
+            .PartyPick("Cari", nameof(Data.CashMove.PartyId), () => m.Kind == CashMoveKind.Odeme ? PartyKind.Tedarikci : PartyKind.Musteri, 2).When(() => m.Kind is CashMoveKind.Tahsilat or CashMoveKind.Odeme)
+            .Number("Tutar", nameof(Data.CashMove.Amount))
+            .Text("Belge / makbuz no", nameof(Data.CashMove.DocNo))
+            .Date("Vade tarihi", nameof(Data.CashMove.DueDate))
                 .When(() => { var acc = accounts.FirstOrDefault(a => a.Id == m.AccountId); return acc != null && Lookups.IsPortfolio(acc.Type); })
-            .Text("Çek / senet seri no", nameof(CashMove.SerialNo))
+            .Text("Çek / senet seri no", nameof(Data.CashMove.SerialNo))
                 .When(() => { var acc = accounts.FirstOrDefault(a => a.Id == m.AccountId); return acc != null && Lookups.IsPortfolio(acc.Type); })
-            .Text("Açıklama", nameof(CashMove.Description), 2);
+            .Text("Açıklama", nameof(Data.CashMove.Description), 2);
         return Dialogs.EditAsync(m.Id == 0 ? "Kasa / Banka İşlemi" : "İşlemi Düzenle", f.Build(2), () =>
         {
             // These checks run before f.Validate, so their messages take priority over field-level
@@ -207,13 +207,13 @@ public static class Editors
     public static Task<bool> Expense(Expense e)
     {
         var f = new FormBuilder(e);
-        f.Date("Tarih", nameof(Expense.Date))
-            .Combo("Masraf türü", nameof(Expense.CategoryId), Repo.ExpenseCategories(), "Name", "Id", 1, true)
-            .Combo("Ödendiği hesap", nameof(Expense.AccountId), Repo.CashAccounts(true), "Display", "Id", 2, true)
-            .Number("Tutar (KDV dahil)", nameof(Expense.Amount))
-            .Combo("KDV %", nameof(Expense.VatRate), Lookups.VatRates.Select(v => new Option(v, $"%{v:N0}")).ToList())
-            .Text("Belge no", nameof(Expense.DocNo))
-            .Text("Açıklama", nameof(Expense.Description), 2);
+        f.Date("Tarih", nameof(Data.Expense.Date))
+            .Combo("Masraf türü", nameof(Data.Expense.CategoryId), Repo.ExpenseCategories(), "Name", "Id", 1, true)
+            .Combo("Ödendiği hesap", nameof(Data.Expense.AccountId), Repo.CashAccounts(true), "Display", "Id", 2, true)
+            .Number("Tutar (KDV dahil)", nameof(Data.Expense.Amount))
+            .Combo("KDV %", nameof(Data.Expense.VatRate), Lookups.VatRates.Select(v => new Option(v, $"%{v:N0}")).ToList())
+            .Text("Belge no", nameof(Data.Expense.DocNo))
+            .Text("Açıklama", nameof(Data.Expense.Description), 2);
         return Dialogs.EditAsync(e.Id == 0 ? "Yeni Masraf" : "Masraf", f, () =>
         {
             // The amount is checked at save time; throwing keeps the expense unsaved.

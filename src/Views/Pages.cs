@@ -246,7 +246,7 @@ public static class Pages
             .ToolButton("Virman", async () => { if (await Editors.CashMove(new CashMove { Kind = CashMoveKind.Virman, AccountId = page.Selected is CashAccount a ? a.Id : 1 })) page.Reload(); })
             .Action("Hesap Hareketleri", o => { CashBookView.Open(((CashAccount)o).Id); return Task.CompletedTask; })
             .OnDelete(o => Repo.DeleteCashAccount(((CashAccount)o).Id), o => ((CashAccount)o).Name)
-            .Summary(items => { var l = items.Cast<CashAccount>().Where(a => a.Currency == "TRY").ToList(); return $"Kasa: {l.Where(a => a.Type == CashAccountType.Kasa).Sum(a => a.Balance):N2} ₺  ·  Banka/POS: {l.Where(a => a.Type is CashAccountType.Banka or CashAccountType.PosHesabi).Sum(a => a.Balance):N2} ₺  ·  Portföy (çek/senet): {l.Where(a => Lookups.IsPortfolio(a.Type)).Sum(a => a.Balance):N2} ₺"; });
+            .Summary(items => { var l = items.Cast<CashAccount>().Where(a => a.Currency == "TRY").ToList(); return $"Kasa: {l.Where(a => a.Type == CashAccountType.Kasa).Sum(a => a.Balance):N2} ₺  ·  Banka/POS: {l.Where(a => a.Type is CashAccountType.Banka or CashAccountType.KrediKarti).Sum(a => a.Balance):N2} ₺  ·  Portföy (çek/senet): {l.Where(a => Lookups.IsPortfolio(a.Type)).Sum(a => a.Balance):N2} ₺"; });
         return page;
     }
 

@@ -15,7 +15,7 @@ public static class Picker
         => PickCoreAsync(title, search, initial, null, cols);
 
     private static async Task<T?> PickCoreAsync<T>(string title, Func<string, IEnumerable<T>> search, string? initial,
-        Func<Action, FrameworkElement>? header, (string Başlık, string Özellik, double Genişlik, string? Biçim)[] cols) where T : class
+        Func<Action, FrameworkElement>? header, params (string Başlık, string Özellik, double Genişlik, string? Biçim)[] cols) where T : class
     {
         T? result = null;
         var box = new TextBox { Text = initial ?? "", Tag = "Ara…" };

@@ -18,7 +18,7 @@ namespace BelvoRo.Views;
 /// <summary>Stok kartı düzenleyici — resim galerisi ve barkod listesiyle.</summary>
 public static class ProductEditor
 {
-    public static Task<bool> ShowAsync(long? id, bool copy = false)
+    public static Task<bool> ShowAsync(long? id = null, bool copy = false)
     {
         var p = id is long i ? Repo.Product(i) : new Product { UnitId = Repo.Units().First().Id };
         // A copy starts with no barcodes, since barcodes must be unique across products.

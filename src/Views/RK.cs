@@ -27,3 +27,20 @@ namespace BelvoRo.Views
         Text, Date, Money, Qty, Pct, Int, Rate, Num
     }
 }
+
+namespace BelvoRo.Views
+{
+    /// <summary>Rapor sütunu: başlık, satır özelliği, tür, genişlik (0 = kalan alan), toplanır mı.</summary>
+    public sealed record RC(string Header, string Path, RK Kind, double Width, bool Sum = false);
+
+    /// <summary>Bir rapor çalıştırmasının parametreleri.</summary>
+    public sealed record RP(BelvoRo.Data.ReportRepo.Filter Filter, BelvoRo.Data.ReportRepo.Bucket Bucket, int Top, bool Best, int Days,
+        BelvoRo.Data.PartyKind? PartyKind = null);
+
+    /// <summary>Rapor sonucu: satırlar, toplam satırı düzeltmesi, tablo altı notu, toplam satırı istenmiyor mu.</summary>
+    public sealed record RD(System.Collections.IEnumerable Rows, System.Action<System.Collections.Generic.Dictionary<string, object?>>? FixTotals = null,
+        string? Note = null, bool NoTotals = false);
+
+    /// <summary>Rapor tanımı.</summary>
+    public sealed record ReportDef(string Key, string Title, string Subtitle, RF Filters, RC[] Cols, System.Func<RP, RD> Run);
+}

@@ -55,7 +55,7 @@ public sealed class SettingsView : ContentControl
         // ---- Genel: firma + görünüm ----
         var password = new PasswordBox { Password = AppSettings.Password };
         var f = new FormBuilder(m);
-        f.Text("Unvan / Ad Soyad", nameof(Model.Title), 2, true).Text("VKN / TCKN", nameof(Model.TaxNo), 1, max: 11)
+        f.Text("Unvan / Ad Soyad", nameof(Model.Title), 2, true).Text("VKN / TCKN", nameof(Model.TaxNo), 1, maxLength: 11)
             .Text("Vergi dairesi", nameof(Model.TaxOffice), 1)
             .Text("Adres", nameof(Model.Address), 2).Text("İlçe", nameof(Model.District), 1)
             .Text("İl", nameof(Model.City), 1).Text("Telefon", nameof(Model.Phone), 1)
@@ -79,9 +79,9 @@ public sealed class SettingsView : ContentControl
             .Custom("Şifre", password).When(() => m.Provider != "None")
             .Text("Tenant / Firma kodu", nameof(Model.TenantId)).When(() => m.Provider == "Mysoft")
             .Text("Servis adresi (isteğe bağlı)", nameof(Model.ServiceUrl), 2).When(() => m.Provider != "None")
-            .Custom(null, urlHint, columnSpan: 2)
-            .Text("e-Fatura seri öneki", nameof(Model.EInvPrefix), 1, max: 3)
-            .Text("e-Arşiv seri öneki", nameof(Model.EArcPrefix), 1, max: 3);
+            .Custom(null, urlHint, span: 2)
+            .Text("e-Fatura seri öneki", nameof(Model.EInvPrefix), 1, maxLength: 3)
+            .Text("e-Arşiv seri öneki", nameof(Model.EArcPrefix), 1, maxLength: 3);
         // The hint text depends on both Provider and TestMode, so it is rebuilt on every form
         // change. It is also set once when the view is built.
         f2.Changed += UpdateUrlHint;

@@ -23,19 +23,11 @@ public sealed class LicensePayload
     [JsonPropertyName("iat")] public DateTime? IssuedAt { get; set; }
 }
 
-public enum LicenseMode
-{
-    Licensed,
-    Trial,
-    Expired,
-    Demo,
-    Invalid
-}
 public sealed record LicenseState(LicenseMode Mode, int DemoDaysLeft, LicensePayload? License, string Message)
 {
     public bool IsLicensed => Mode == LicenseMode.Licensed;
     /// <summary>
-    /// Only Licensed and Trial allow running; Expired, Demo and Invalid all return false.
+    /// Only Licensed and Demo (trial days left) allow running; DemoExpired and LicenseExpired return false.
     /// </summary>
-    public bool CanRun => Mode is LicenseMode.Licensed or LicenseMode.Trial;
+    public bool CanRun => Mode is LicenseMode.Licensed or LicenseMode.Demo;
 }

@@ -137,7 +137,7 @@ public static class LordeVioLicense
     private static LicenseState WithDemo(string product, LicenseMode? forced, LicensePayload? p, string? msg)
     {
         var left = DemoDaysLeft(product);
-        var mode = forced ?? (left > 0 ? LicenseMode.Demo : LicenseMode.DemoEnded);
+        var mode = forced ?? (left > 0 ? LicenseMode.Demo : LicenseMode.DemoExpired);
         // An expired licence is shown as Demo while trial days remain, and keeps the
         // LicenseExpired mode only once the trial is over.
         if (forced == LicenseMode.LicenseExpired && left > 0)   // süresi dolmuş lisans + deneme bitmemiş → deneme gösterilsin
