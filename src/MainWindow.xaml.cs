@@ -24,7 +24,10 @@ public partial class MainWindow : Window
             ReportsNav.Children.Add(new RadioButton { Style = Shell.Res<Style>("NavItem"), Tag = "reports:" + key, Content = title });
         _groups = NavGroup.WireAll(NavPanel);
         foreach (var rb in NavGroup.Items(NavPanel))
+        {
+            rb.GroupName = "Nav";   // öğeler ayrı panellerde; tek seçim grubu olsunlar
             rb.Checked += (_, _) => { if (!_selecting) Show((string)rb.Tag); };
+        }
 
         SourceInitialized += (_, _) => ThemeManager.ApplyTitleBar(this);
         ContentRendered += async (_, _) => await DefaultDataUi.OfferOnFirstRunAsync();
