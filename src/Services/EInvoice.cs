@@ -183,12 +183,13 @@ namespace BelvoRo.Services
         public async Task<SendResult> SendInvoiceAsync(Document doc, Party party, string ublXml)
         {
             // The generated document's root is replaced by an Invoice element in the service
-            // namespace; only namespace declarations are copied across, so other attributes on the
-            // original root are dropped.
+            // namespace; only the prefixed namespace declarations (cac, cbc, ext) are copied across,
+            // since the UBL default xmlns would clash with the service's default namespace, and
+            // other attributes on the original root are dropped.
             var invoiceXml = XElement.Parse(ublXml);
-            // Kök element Invoice olarak yeniden oluşturulur; namespace tanımları ve alt elementler aktarılır.
+            // Kök element Invoice olarak yeniden oluşturulur; önekli namespace tanımları ve alt elementler aktarılır.
             var invoice = new XElement(Tns + "Invoice",
-                invoiceXml.Attributes().Where(a => a.IsNamespaceDeclaration),
+                invoiceXml.Attributes().Where(a => a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.Xmlns),
                 invoiceXml.Elements());
 
             var info = new XElement(Tns + "InvoiceInfo",

@@ -169,18 +169,18 @@ public static class UblBuilder
                 Basic("ID", i++),
                 new XElement(Cbc + "InvoicedQuantity", new XAttribute("unitCode", l.UnitCode ?? "C62"), l.Quantity.ToString("0.####", Inv_)),
                 Amt("LineExtensionAmount", l.NetAmount));
-            // The discount rate is stored as a percentage and written as a fraction, so 15 becomes
-            // 0.15.
-            if (l.DiscountRate > 0)
-                xl.Add(new XElement(Cac + "AllowanceCharge",
-                    Basic("ChargeIndicator", "false"), Basic("MultiplierFactorNumeric", (l.DiscountRate / 100).ToString("0.####", Inv_)),
-                    Amt("Amount", l.DiscountAmount), Amt("BaseAmount", l.LineAmount)));
             // Export lines always get EXW terms and an empty shipment ID. The customs code is
             // empty when the product has none.
             if (isExport)
                 xl.Add(new XElement(Cac + "Delivery",
                     new XElement(Cac + "DeliveryTerms", new XElement(Cbc + "ID", new XAttribute("schemeID", "INCOTERMS"), "EXW")),
                     new XElement(Cac + "Shipment", Basic("ID", ""), new XElement(Cac + "GoodsItem", Basic("RequiredCustomsID", p?.Gtip ?? "")), new XElement(Cac + "ShipmentStage", Basic("TransportModeCode", "3")))));
+            // The discount rate is stored as a percentage and written as a fraction, so 15 becomes
+            // 0.15.
+            if (l.DiscountRate > 0)
+                xl.Add(new XElement(Cac + "AllowanceCharge",
+                    Basic("ChargeIndicator", "false"), Basic("MultiplierFactorNumeric", (l.DiscountRate / 100).ToString("0.####", Inv_)),
+                    Amt("Amount", l.DiscountAmount), Amt("BaseAmount", l.LineAmount)));
 
             xl.Add(new XElement(Cac + "TaxTotal", Amt("TaxAmount", l.VatAmount),
                 TaxSubtotal(l.NetAmount, l.VatAmount, l.VatRate, doc, Amt)));
