@@ -222,6 +222,7 @@ WHERE p.Id = (SELECT ProductId FROM ProductBarcodes WHERE Barcode=@barcode) OR p
         using var cn = Db.Open();
         using var tx = cn.BeginTransaction();
 
+        var isNew = p.Id == 0;
         if (p.Id == 0)
         {
             // The code is regenerated when it is blank, or when it still equals AutoCode and
@@ -252,9 +253,13 @@ SELECT last_insert_rowid();", p, tx);
                 "SELECT p.Name FROM ProductBarcodes b JOIN Products p ON p.Id=b.ProductId WHERE b.Barcode=@b",
                 new { b }, tx);
             // A clash throws before Commit, so disposing the transaction rolls back the whole
-            // save, including the product row and any new Id.
+            // save, including the product row; a new card's Id is cleared again so a retry from
+            // the still-open editor inserts it instead of updating a row that does not exist.
             if (other != null)
+            {
+                if (isNew) p.Id = 0;
                 throw new InvalidOperationException($"“{b}” barkodu zaten “{other}” stok kartında kullanılıyor.");
+            }
             cn.Execute("INSERT INTO ProductBarcodes(ProductId, Barcode) VALUES (@Id, @b)", new { p.Id, b }, tx);
         }
 
