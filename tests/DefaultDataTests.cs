@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 using BelvoRo.Data;
 using BelvoRo.Services;
@@ -6,16 +5,9 @@ using BelvoRo.Stubs;
 
 namespace BelvoRo.Tests;
 
-public class DefaultDataTests : TestDb, IClassFixture<DefaultDataTests.Stub>
+public class DefaultDataTests : TestDb, IClassFixture<StubFixture>
 {
-    public sealed class Stub : IAsyncLifetime
-    {
-        public WebApplication App { get; private set; } = null!;
-        public async Task InitializeAsync() => App = await StubServer.StartAsync();
-        public async Task DisposeAsync() { await App.StopAsync(); await App.DisposeAsync(); }
-    }
-
-    public DefaultDataTests(Stub stub) => AppSettings.ServerUrl = stub.App.BaseAddress();
+    public DefaultDataTests(StubFixture stub) => AppSettings.ServerUrl = stub.App.BaseAddress();
 
     static Dictionary<string, Product> ByCode() => Repo.Products().ToDictionary(p => p.Code!);
 

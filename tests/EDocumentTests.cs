@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using Microsoft.AspNetCore.Builder;
 using Xunit;
 using BelvoRo.Data;
 using BelvoRo.Services;
@@ -7,15 +6,8 @@ using BelvoRo.Stubs;
 
 namespace BelvoRo.Tests;
 
-public class EDocumentTests : TestDb, IClassFixture<EDocumentTests.Stub>
+public class EDocumentTests : TestDb, IClassFixture<StubFixture>
 {
-    public sealed class Stub : IAsyncLifetime
-    {
-        public WebApplication App { get; private set; } = null!;
-        public async Task InitializeAsync() => App = await StubServer.StartAsync();
-        public async Task DisposeAsync() { await App.StopAsync(); await App.DisposeAsync(); }
-    }
-
     static readonly XNamespace Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
     static readonly XNamespace Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
     const string Alias = "urn:mail:defaultpk@ornekgida.com.tr";
@@ -23,7 +15,7 @@ public class EDocumentTests : TestDb, IClassFixture<EDocumentTests.Stub>
     readonly string _url;
     readonly StubStore _store;
 
-    public EDocumentTests(Stub stub)
+    public EDocumentTests(StubFixture stub)
     {
         _url = stub.App.BaseAddress();
         _store = stub.App.Store();

@@ -1,6 +1,8 @@
 using System.Globalization;
 using BelvoRo.Data;
 using BelvoRo.Services;
+using BelvoRo.Stubs;
+using Microsoft.AspNetCore.Builder;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -30,4 +32,12 @@ public abstract class TestDb : IDisposable
     {
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
+}
+
+/// <summary>The stand-ins of stubs/ started once for a test class, on a free port of 127.0.0.1.</summary>
+public sealed class StubFixture : Xunit.IAsyncLifetime
+{
+    public WebApplication App { get; private set; } = null!;
+    public async Task InitializeAsync() => App = await StubServer.StartAsync();
+    public async Task DisposeAsync() { await App.StopAsync(); await App.DisposeAsync(); }
 }
