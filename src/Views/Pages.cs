@@ -286,11 +286,15 @@ public static class Pages
         .OnDelete(o => Repo.DeleteExpenseCategory(((ExpenseCategory)o).Id), o => ((ExpenseCategory)o).Name);
 
     /// <summary>XSLT şablonu yönetimi.</summary>
-    public static GridPage XsltPage() => new GridPage("XSLT Şablonları", "Faturaya gömülen görünüm şablonları — alıcı faturayı bu tasarımla görür")
+    public static GridPage XsltPage()
+    {
+        GridPage? page = null;
+        return page = new GridPage("XSLT Şablonları", "Faturaya gömülen görünüm şablonları — alıcı faturayı bu tasarımla görür")
         .Badge("Tür", "KindText", 110).Col("Şablon Adı", "Name").Check("Varsayılan", "IsDefault", w: 100)
         .Load(_ => Repo.Xslts())
         .OnNew(() => XsltEditor.ShowAsync(new XsltTemplate { Name = "Yeni Şablon", Content = XsltService.DefaultContent() }), "+  Yeni")
         .OnEdit(o => XsltEditor.ShowAsync((XsltTemplate)o))
-        .Action("Kopyala", async o => { var x = (XsltTemplate)o; await XsltEditor.ShowAsync(new XsltTemplate { Name = x.Name + " (kopya)", Kind = x.Kind, Content = x.Content }); }, false)
+        .Action("Kopyala", async o => { var x = (XsltTemplate)o; if (await XsltEditor.ShowAsync(new XsltTemplate { Name = x.Name + " (kopya)", Kind = x.Kind, Content = x.Content })) page!.Reload(); }, false)
         .OnDelete(o => Repo.DeleteXslt(((XsltTemplate)o).Id), o => ((XsltTemplate)o).Name);
+    }
 }

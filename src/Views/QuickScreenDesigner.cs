@@ -30,7 +30,7 @@ public sealed class QuickScreenDesigner : UserControl
     private QuickGroup? Group => _groups.SelectedItem as QuickGroup;
     private QuickItem? Item => _items.FirstOrDefault(i => i.Id == _itemId);
 
-    private static readonly Option[] DisplayOpts = [new("text", "Metin (buton adı)"), new("image", "Resim (tam göster)")];
+    private static readonly Option[] DisplayOpts = [new("text", "Metin (buton adı)"), new("image", "Resim (tam göster)"), new("imageText", "Resim + ad")];
 
     public QuickScreenDesigner()
     {
@@ -240,7 +240,7 @@ public sealed class QuickScreenDesigner : UserControl
     private async Task EditItem()
     {
         if (Need(Item, "buton") is not { } it) return;
-        it.Display = it.Display == "image" ? "image" : "text";
+        if (it.Display is not ("image" or "imageText")) it.Display = "text";
 
         var preview = new ContentControl { HorizontalAlignment = HorizontalAlignment.Left };
         var note = Dialogs.Text("", 11.5, "TextFaintBrush");
@@ -248,7 +248,7 @@ public sealed class QuickScreenDesigner : UserControl
         {
             preview.Content = Tile(it);
             note.Text = (it.Image is { Length: > 0 } ? "Özel resim" : it.ProductImage is { Length: > 0 } ? "Stok kartı resmi" : "Resim yok; buton adı yazılır")
-                + (it.Display != "image" && it.EffectiveImage != null ? " · yalnız Resim görünümünde gösterilir" : "");
+                + (it.Display == "text" && it.EffectiveImage != null ? " · yalnız resimli görünümlerde gösterilir" : "");
         }
         var pick = new Button { Content = "Resim Seç…", Margin = new Thickness(0, 0, 8, 0) };
         var clear = new Button { Content = "Özel Resmi Kaldır", Style = Shell.Res<Style>("DangerButton") };
@@ -310,18 +310,20 @@ public sealed class QuickScreenDesigner : UserControl
     }
 
     // ── yardımcılar ──────────────────────────────────────────────────────
-    /// <summary>Terminaldeki gibi buton: renk (yoksa tema zemini), resim kipinde resim, değilse ad.</summary>
+    /// <summary>Terminaldeki gibi buton: renk (yoksa tema zemini), resim kipinde resim, resim + ad kipinde ikisi, değilse ad.</summary>
     private static Border Tile(QuickItem it)
     {
         var bg = ParseColor(it.Color);
         var b = new Border { Width = 130, Height = 90, CornerRadius = new CornerRadius(8), Padding = new Thickness(6) };
         if (bg != null) b.Background = new SolidColorBrush(bg.Value);
         else b.SetResourceReference(Border.BackgroundProperty, "SurfaceWellBrush");
-        if (it.Display == "image" && it.EffectiveImage is { } img)
+        Image? pic = null;
+        if (it.Display is "image" or "imageText" && it.EffectiveImage is { } img)
         {
             // Bozuk resim verisi butonu düşürmesin; o zaman ad yazılır.
-            try { b.Child = new Image { Source = ProductEditor.ToBitmap(img), Stretch = Stretch.Uniform }; return b; }
+            try { pic = new Image { Source = ProductEditor.ToBitmap(img), Stretch = Stretch.Uniform }; }
             catch { }
+            if (pic != null && it.Display == "image") { b.Child = pic; return b; }
         }
         var t = new TextBlock
         {
@@ -332,7 +334,8 @@ public sealed class QuickScreenDesigner : UserControl
         // Özel renkte yazı, zeminin açıklığına göre siyah ya da beyaz olur.
         if (bg is { } c) t.Foreground = c.R * 0.299 + c.G * 0.587 + c.B * 0.114 > 150 ? Brushes.Black : Brushes.White;
         else t.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimaryBrush");
-        b.Child = t;
+        if (pic != null) { DockPanel.SetDock(t, Dock.Bottom); b.Child = new DockPanel { Children = { t, pic } }; }
+        else b.Child = t;
         return b;
     }
 
