@@ -54,6 +54,31 @@ public class CashTests : TestDb
     }
 
     [Fact]
+    public void Cash_EditedTransferKeepsNoStaleRowOrLink()
+    {
+        var bank = NewBank();
+        Repo.Save(new CashMove { Kind = CashMoveKind.Virman, AccountId = 1, TargetAccountId = bank.Id, Amount = 40 });
+        var edit = Repo.CashMove(Repo.CashMoves(1, Today, Today).Last().Id)!;
+
+        // A refused edit, then the corrected one, still leaves exactly the two halves.
+        edit.TargetAccountId = 1;
+        Assert.Throws<InvalidOperationException>(() => Repo.Save(edit));
+        edit.TargetAccountId = bank.Id;
+        edit.Amount = 50;
+        Repo.Save(edit);
+        Assert.Equal(2, Repo.CashMoves(null, Today, Today).Count);
+
+        // Turned into an income, it drops the old link, so deleting it spares a later move.
+        edit.Kind = CashMoveKind.Gelir;
+        edit.TargetAccountId = null;
+        Repo.Save(edit);
+        var other = new CashMove { Kind = CashMoveKind.Gelir, AccountId = bank.Id, Amount = 7 };
+        Repo.Save(other);
+        Repo.DeleteCashMove(edit.Id);
+        Assert.NotNull(Repo.CashMove(other.Id));
+    }
+
+    [Fact]
     public void Cash_ExpenseOwnsItsCashMove()
     {
         var e = new Expense { CategoryId = 2, AccountId = 1, Amount = 10, Description = "Kira payı", DocNo = "M-1" };

@@ -447,8 +447,12 @@ FROM CashAccounts a WHERE a.Id=@accountId", new { accountId, from });
         using var cn = Db.Open();
         using var tx = cn.BeginTransaction();
 
-        // Düzenlemede mevcut satır(lar) silinip yeniden ekleniyor
-        if (m.Id != 0) { cn.Execute("DELETE FROM CashMoves WHERE Id=@Id OR Id=@LinkedId OR LinkedId=@Id", m, tx); m.Id = 0; }
+        // A transfer's target is checked before anything is deleted or inserted, so a refused save
+        // leaves the caller's move (its Id and link) as it was for a corrected retry.
+        if (m.Kind == CashMoveKind.Virman && (m.TargetAccountId == null || m.TargetAccountId == m.AccountId))
+            throw new InvalidOperationException("Virman için farklı bir hedef hesap seçin.");
+        // Düzenlemede mevcut satır(lar) silinip yeniden ekleniyor; eski virman bağı da düşer
+        if (m.Id != 0) { cn.Execute("DELETE FROM CashMoves WHERE Id=@Id OR Id=@LinkedId OR LinkedId=@Id", m, tx); m.Id = 0; m.LinkedId = null; }
 
         // Direction is forced by kind; kinds not listed keep the direction the caller set. A
         // transfer's source side is always an outflow.
@@ -466,10 +470,6 @@ SELECT last_insert_rowid();";
 
         if (m.Kind == CashMoveKind.Virman)
         {
-            // This check runs after the source row is inserted; throwing before Commit rolls that
-            // insert back.
-            if (m.TargetAccountId == null || m.TargetAccountId == m.AccountId)
-                throw new InvalidOperationException("Virman için farklı bir hedef hesap seçin.");
             var karsi = new CashMove
             {
                 AccountId = m.TargetAccountId.Value,

@@ -207,8 +207,8 @@ public sealed class ReportsView : ContentControl
         }
         _asOfHint.VerticalAlignment = VerticalAlignment.Center;
 
-        // Every combo re-runs the report, including ones hidden for the current report. Their
-        // values still feed Params but are ignored by reports that do not use them.
+        // Every combo re-runs the report, including ones hidden for the current report. Params
+        // passes their values only to reports that show them.
         foreach (var cb in new[] { _depo, _kategori, _cari, _cariTuru, _top, _best, _days })
             cb.SelectionChanged += (_, _) => Run();
     }
@@ -303,9 +303,10 @@ public sealed class ReportsView : ContentControl
         // The party type combo holds int values. -1 means all types and becomes null; 0 and 1 are
         // cast directly to PartyKind, so their order must follow that enum.
         var party = _cariTuru.SelectedItem is Option { Value: int t } && t >= 0 ? (PartyKind)t : (PartyKind?)null;
-        // A party id is sent only when the current report shows a customer or supplier filter. A
-        // selection left over from another report is ignored.
-        var filter = new Filter(_range.From, _range.To, Id(_depo), Id(_kategori),
+        // A warehouse, category or party id is sent only when the current report shows that
+        // filter. A selection left over from another report is ignored.
+        var filter = new Filter(_range.From, _range.To, _current.Filters.HasFlag(RF.Depo) ? Id(_depo) : null,
+            _current.Filters.HasFlag(RF.Kategori) ? Id(_kategori) : null,
             _current.Filters.HasFlag(RF.Musteri) || _current.Filters.HasFlag(RF.Tedarikci) ? Id(_cari) : null);
         var bucket = _bucketValue;
         // The fallbacks match the defaults chosen in BuildFilters: top 10 here, and 90 days at
@@ -334,7 +335,7 @@ public sealed class ReportsView : ContentControl
             int data_rows = _rows.Count(r => r[TotalKey] is not true);
             var span = _current.Filters.HasFlag(RF.Range)
                 ? $"  ·  {KolayTarih.PresetName(_range.Preset)}: {KolayTarih.FormatRange(_range.From, _range.To)}"
-                : _current.Filters.HasFlag(RF.AsOf) ? $"  ·  {_range.To:dd.MM.yyyy} itibarıyla" : "";
+                : _current.Filters.HasFlag(RF.AsOf) ? $"  ·  {(_range.To > DateTime.Today ? DateTime.Today : _range.To):dd.MM.yyyy} itibarıyla" : "";
             _footer.Text = $"{data_rows} satır{span}" + (data.Note == null ? "" : "\n" + data.Note);
         }
         catch (Exception ex)
