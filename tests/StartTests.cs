@@ -40,9 +40,9 @@ public class StartTests : TestDb
         Assert.NotNull(walkIn);
         Assert.Equal("PERAKENDE", Repo.Party(walkIn.Value)!.Code);
 
-        var cashier = Assert.Single(PosRepo.Cashiers());
-        Assert.True(PosRepo.VerifyPin(PosRepo.Cashier(cashier.Id)!, "1234"));
-        Assert.False(PosRepo.VerifyPin(PosRepo.Cashier(cashier.Id)!, "4321"));
+        var cashier = PosRepo.Cashier(Assert.Single(PosRepo.Cashiers()).Id)!;
+        Assert.Equal(("Kasiyer", "Yönetici", false), (cashier.Name, cashier.Role, cashier.HasPin));
+        Assert.False(PosRepo.VerifyPin(cashier, "1234"));
 
         var device = PosRepo.Devices().Single(d => d.DeviceKey == "demo");
         Assert.Equal(kasa.Id, device.CashAccountId);

@@ -163,20 +163,19 @@ public static class Db
         // lowest layout Id so none are left without a layout.
         cn.Execute("UPDATE PosQuickGroups SET LayoutId=(SELECT MIN(Id) FROM PosQuickLayouts) WHERE LayoutId IS NULL OR LayoutId NOT IN (SELECT Id FROM PosQuickLayouts)");
 
-        // Demo: yalnızca bir kez — hiç kasiyer yoksa yönetici yetkili 'Kasiyer' girişi, ayrıca `demo` anahtarlı cihaz hazır gelir.
+        // Demo: yalnızca bir kez — hiç kasiyer yoksa yönetici yetkili 'Kasiyer' girişi (PIN'siz; PIN Kasiyerler ekranında verilir), ayrıca `demo` anahtarlı cihaz hazır gelir.
         // Kullanıcı bunları silerse bayrak sayesinde tekrar eklenmez.
         if (cn.ExecuteScalar<string?>("SELECT Value FROM Settings WHERE Key='Seed.PosDemo'") == null)
         {
-            // The demo cashier is added only when there are no cashiers; the demo device is still
-            // added, keyed by DeviceKey 'demo', and the flag set afterwards stops both from coming
-            // back after deletion.
+            // The demo cashier is added only when there are no cashiers, with no PIN, so nobody can
+            // sign in with it until a PIN is set on it; the demo device is still added, keyed by
+            // DeviceKey 'demo', and the flag set afterwards stops both from coming back after deletion.
             if (cn.ExecuteScalar<long>("SELECT COUNT(*) FROM Cashiers") == 0)
             {
-                var (hash, salt) = PosRepo.HashPin("1234");
                 cn.Execute("""
                     INSERT INTO Cashiers(Name, PinHash, PinSalt, Role, CanApplyDiscount, MaxDiscountPercent, CanSwitchPartner, CanSellOnCredit, IsActive, CreatedAt)
-                    VALUES ('Kasiyer', @hash, @salt, 'Yönetici', 1, 100, 1, 1, 1, datetime('now','localtime'))
-                    """, new { hash, salt });
+                    VALUES ('Kasiyer', NULL, NULL, 'Yönetici', 1, 100, 1, 1, 1, datetime('now','localtime'))
+                    """);
             }
             // The cash and card account subqueries take the lowest Id of each type, and either may
             // be null when no account of that type exists; warehouse 1 is the one seeded above.

@@ -53,14 +53,14 @@ public static class DbConfig
     /// <summary>Veritabanı yolunu INI dosyasına yazar. Yol exe klasörü altındaysa göreli saklanır.</summary>
     public static void Save(string path)
     {
-        // Save takes a raw path and Load resolves the stored value against the exe folder. The
-        // check below decides whether to store a relative path.
+        // Load resolves a relative value against the exe folder, so the path is stored either
+        // relative to that folder or in full. The check below decides which.
         var full = Path.GetFullPath(path);
         var basePath = Path.GetFullPath(AppContext.BaseDirectory);
         // This is a plain prefix test without a separator check. A path under the exe folder, such
         // as "C:\App\data\x.db" with base "C:\App\", is stored as "data\x.db".
         var stored = full.StartsWith(basePath, StringComparison.OrdinalIgnoreCase)
-            ? Path.GetRelativePath(basePath, full) : path;
+            ? Path.GetRelativePath(basePath, full) : full;
 
         // The commented header is written only when the file is new, so an existing INI keeps its
         // own content and comments.

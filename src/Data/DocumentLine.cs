@@ -16,12 +16,12 @@ public partial class DocumentLine : ObservableObject
     /// Quantity also feeds Difference, so count lines refresh when either the counted or the system
     /// quantity changes.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(NetAmount), nameof(VatAmount), nameof(GrossAmount), nameof(Difference))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(LineAmount), nameof(NetAmount), nameof(DiscountAmount), nameof(VatAmount), nameof(GrossAmount), nameof(Difference))]
     private decimal quantity = 1m;
     [ObservableProperty] private long? unitId;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(NetAmount), nameof(VatAmount), nameof(GrossAmount))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(LineAmount), nameof(NetAmount), nameof(DiscountAmount), nameof(VatAmount), nameof(GrossAmount))]
     private decimal unitPrice;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(NetAmount), nameof(VatAmount), nameof(GrossAmount))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(NetAmount), nameof(DiscountAmount), nameof(VatAmount), nameof(GrossAmount))]
     private decimal discountRate;        // %
     [ObservableProperty, NotifyPropertyChangedFor(nameof(VatAmount), nameof(GrossAmount))]
     private decimal vatRate;             // %

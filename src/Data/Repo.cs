@@ -42,8 +42,8 @@ public static class Repo
         using var cn = Db.Open();
         using var tx = cn.BeginTransaction();
         // Reassign first so no product is left pointing at a removed category; the IsSystem=0
-        // guard leaves system rows in place.
-        cn.Execute("UPDATE Products SET CategoryId=1 WHERE CategoryId=@id", new { id }, tx);
+        // guards leave system rows and their products in place.
+        cn.Execute("UPDATE Products SET CategoryId=1 WHERE CategoryId=@id AND EXISTS (SELECT 1 FROM Categories WHERE Id=@id AND IsSystem=0)", new { id }, tx);
         cn.Execute("DELETE FROM Categories WHERE Id=@id AND IsSystem=0", new { id }, tx);
         tx.Commit();
     }
