@@ -1,4 +1,6 @@
 using Xunit;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using BelvoRo.Data;
 using BelvoRo.Services;
 using BelvoRo.Stubs;
@@ -55,6 +57,28 @@ public class DefaultDataTests : TestDb, IClassFixture<StubFixture>
         Assert.Equal(4, Repo.Products().Count);
         Assert.Equal(layout.Id, Assert.Single(QuickRepo.Layouts()).Id);
         Assert.Equal([3L, 1L], QuickRepo.Groups(layout.Id).Select(g => g.ItemCount));
+    }
+
+    [Fact]
+    public async Task DefaultData_QuickScreenNamedLikeTheEmptyDefaultKeepsItsGroupsBesideTheNextOne()
+    {
+        Repo.Save(new Product { Code = "SUT001", Name = "Süt", UnitId = 1, VatRate = 1 }, [], []);
+        var server = WebApplication.CreateBuilder(["--urls", "http://127.0.0.1:0"]).Build();
+        server.MapGet("/api/catalog/defaults/quick-screens", () => Results.Content("""
+            {"layouts":[{"name":"Varsayılan","groups":[{"name":"Süt","items":[{"productCode":"SUT001"}]}]},
+                        {"name":"Kasa 2","groups":[{"name":"İçecek","items":[{"productCode":"SUT001"}]}]}]}
+            """, "application/json"));
+        await server.StartAsync();
+        try
+        {
+            AppSettings.ServerUrl = server.BaseAddress();
+            Assert.Equal(new DefaultDataService.QuickResult(2, 2, 2, 0), await DefaultDataService.ImportQuickScreensAsync());
+        }
+        finally { await server.StopAsync(); await server.DisposeAsync(); }
+
+        var layouts = QuickRepo.Layouts();
+        Assert.Equal(["Kasa 2", "Varsayılan"], layouts.Select(l => l.Name).Order());
+        Assert.All(layouts, l => Assert.Single(QuickRepo.Groups(l.Id)));
     }
 
     [Fact]

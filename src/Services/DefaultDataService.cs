@@ -319,6 +319,8 @@ VALUES (@code, @name, @cat, @unit, @vat, 0, @price, @incl, 1, @now, 'TR'); SELEC
         {
             if (string.IsNullOrWhiteSpace(layout.Name)) continue;
             long? layoutId = cn.ExecuteScalar<long?>("SELECT Id FROM PosQuickLayouts WHERE Name=@Name ORDER BY Id LIMIT 1", new { layout.Name }, tx);
+            // A layout named like the empty default takes it over by name, so it is not reused again.
+            if (layoutId == emptyDefaultLayoutId) emptyDefaultLayoutId = null;
             // The single empty "Varsayılan" layout is renamed and reused for the first layout that
             // has no match by name, and only once. The user then ends up with the downloaded
             // layout and no leftover empty default.

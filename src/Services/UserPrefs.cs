@@ -45,6 +45,8 @@ public static class UserPrefs
             var d = Load();
             // A null value removes the key instead of storing an empty entry.
             if (value is null) d.Remove(key); else d[key] = value;
+            // A prefs.json that could not be read is not overwritten, so its other values survive.
+            if (_cache == null) return;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
@@ -73,12 +75,13 @@ public static class UserPrefs
         try
         {
             // Unreadable or malformed JSON, or a literal null, yields an empty dictionary, so
-            // callers fall back to their defaults.
+            // callers fall back to their defaults; a read failure is not cached, so the next call
+            // reads the file again.
             _cache = File.Exists(FilePath)
                 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new()
                 : new Dictionary<string, string>();
         }
-        catch { _cache = new Dictionary<string, string>(); }
+        catch { return new Dictionary<string, string>(); }
         return _cache;
     }
 }
