@@ -80,9 +80,9 @@ public static class Dialogs
         root.KeyDown += (_, e) =>
         {
             // Enter saves, except in a multi-line TextBox, where it starts a new line, and in an
-            // open ComboBox, where it commits the highlighted item.
+            // open ComboBox, where it commits the highlighted item (which then holds the focus).
             if (e.Key == Key.Enter && Keyboard.FocusedElement is not TextBox { AcceptsReturn: true } &&
-                Keyboard.FocusedElement is not ComboBox { IsDropDownOpen: true })
+                Keyboard.FocusedElement is not (ComboBox { IsDropDownOpen: true } or ComboBoxItem))
             { e.Handled = true; TrySave(); }
         };
         return Shell.ShowAsync(root, title, width, subtitle: subtitle);

@@ -70,6 +70,7 @@ public sealed class FormBuilder
         var dp = new DatePicker();
         dp.SetBinding(DatePicker.SelectedDateProperty, new Binding(prop)
         { Source = _source, Mode = BindingMode.TwoWay });
+        dp.SelectedDateChanged += (_, _) => Changed?.Invoke();
         return Add(label, dp, span);
     }
 

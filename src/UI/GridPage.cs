@@ -349,9 +349,8 @@ public sealed class GridPage : UserControl
         {
             var id = selected.GetType().GetProperty("Id")?.GetValue(selected);
             // Selection is restored by comparing an "Id" property read by reflection; rows without
-            // an Id property compare null to null, so the first row would be selected whenever the
-            // old row also lacked one.
-            var match = items.FirstOrDefault(i => Equals(i.GetType().GetProperty("Id")?.GetValue(i), id));
+            // an Id property keep no selection.
+            var match = id == null ? null : items.FirstOrDefault(i => Equals(i.GetType().GetProperty("Id")?.GetValue(i), id));
             if (match != null) _grid.SelectedItem = match;
         }
     }

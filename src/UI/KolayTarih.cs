@@ -417,8 +417,10 @@ public sealed class KolayTarih : UserControl
     private void OnWindowMouseDown(object? sender, MouseButtonEventArgs e)
     {
         // A click on the trigger is left to its own Click handler, which toggles the popup. If
-        // this handler closed it first, that click would open it again at once.
-        if (e.OriginalSource is DependencyObject src && IsInside(src, _box)) return;
+        // this handler closed it first, that click would open it again at once. A click inside
+        // the popup (or a date box's calendar opened from it) reaches the window too, and is left
+        // to the popup's own controls.
+        if (_popup.Child.IsMouseOver || e.OriginalSource is DependencyObject src && IsInside(src, _box)) return;
         Close();
     }
 
