@@ -95,9 +95,10 @@ public static class Editors
         };
 
         // Runs before the dialog opens, so a person card never keeps a stale company title even
-        // though the Unvan field is hidden for it.
+        // though the Unvan field is hidden for it; the heading keeps the stored title.
+        var heading = p.Title;
         if (p.IsPerson) p.Title = ""; // şahıslarda unvan yerine Ad/Soyad kullanılır
-        return Dialogs.EditAsync(p.Id == 0 ? (p.Kind == PartyKind.Tedarikci ? "Yeni Tedarikçi" : "Yeni Müşteri") : p.Title, f.Build(2),
+        return Dialogs.EditAsync(p.Id == 0 ? (p.Kind == PartyKind.Tedarikci ? "Yeni Tedarikçi" : "Yeni Müşteri") : heading, f.Build(2),
         () =>
         {
             var err = f.Validate();

@@ -70,7 +70,7 @@ public static class ProductEditor
         right.Children.Add(ImageGallery(images));
         var barT = new TextBlock { Text = "Barkodlar", Style = Shell.Res<Style>("SectionTitle"), Margin = new Thickness(0, 18, 0, 10) };
         right.Children.Add(barT);
-        right.Children.Add(BarcodeList(barcodes, () => { p.Origin = "TR"; origin.SelectedValue = "TR"; }));
+        right.Children.Add(BarcodeList(barcodes, p.Id, () => { p.Origin = "TR"; origin.SelectedValue = "TR"; }));
 
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.25, GridUnitType.Star) });
@@ -163,7 +163,7 @@ public static class ProductEditor
     }
 
     // ── barkod listesi ───────────────────────────────────────────────────
-    private static FrameworkElement BarcodeList(ObservableCollection<string> barcodes, Action onTurkish)
+    private static FrameworkElement BarcodeList(ObservableCollection<string> barcodes, long productId, Action onTurkish)
     {
         var list = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         void Draw()
@@ -207,8 +207,9 @@ public static class ProductEditor
             if (barcodes.Contains(v)) { Shell.Toast("Bu barkod zaten listede", Shell.Kind.Warning); return; }
             var owner = Repo.ProductByBarcode(v);
             // A barcode already on any stored product is refused, including the product being
-            // edited when its own code is retyped.
-            if (owner != null) { Shell.Toast($"Barkod “{owner.Name}” kartında kullanılıyor", Shell.Kind.Warning); return; }
+            // edited when its own code is retyped; only one of the card's own stored barcodes may
+            // be entered again after removing it (Save replaces the card's barcodes).
+            if (owner != null && (owner.Id != productId || !Repo.Barcodes(productId).Contains(v))) { Shell.Toast($"Barkod “{owner.Name}” kartında kullanılıyor", Shell.Kind.Warning); return; }
             barcodes.Add(v);
             // Adding a domestic barcode forces the origin to TR in both the product and the combo;
             // removing it later does not revert the origin.

@@ -340,9 +340,11 @@ public sealed class ReportsView : ContentControl
         }
         catch (Exception ex)
         {
-            // On failure the grid is emptied and the message goes to the footer instead of a
-            // dialog, so a broken report does not block the screen.
+            // On failure the grid and the rows that export and print use are emptied, and the
+            // message goes to the footer instead of a dialog, so a broken report does not block
+            // the screen.
             _grid.ItemsSource = null;
+            _rows = new();
             _footer.Text = "Rapor hazırlanamadı: " + ex.Message;
         }
     }
@@ -415,7 +417,7 @@ public sealed class ReportsView : ContentControl
     {
         null => "",
         DateTime d => d.ToString("dd.MM.yyyy", Tr),
-        decimal or double or float => kind is not (RK.Text or RK.Date) ? Convert.ToDecimal(v).ToString(kind == RK.Pct ? "0.##" : "0.00", Tr) : Convert.ToString(v, Tr) ?? "",
+        decimal or double or float => kind is not (RK.Text or RK.Date) ? Convert.ToDecimal(v).ToString(kind == RK.Pct ? "0.##" : kind == RK.Int ? "0" : "0.00", Tr) : Convert.ToString(v, Tr) ?? "",
         int or long => Convert.ToInt64(v).ToString(Tr),
         _ => v.ToString() ?? "",
     };
