@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace BelvoRo.Data
 {
     public enum PartyKind { Musteri = 0, Tedarikci = 1, Her_Ikisi = 2 }
