@@ -3,7 +3,7 @@ using Dapper;
 namespace BelvoRo.Data;
 
 /// <summary>
-/// M19 — okunur rapor/analiz sorguları (satış, alış, maliyet, stok, cari, kasa, gider, KDV).
+/// Okunur rapor/analiz sorguları (satış, alış, maliyet, stok, cari, kasa, gider, KDV).
 /// Satış yönü: satış faturası ve perakende satış (+), satış iadesi (−); alış yönü: alış
 /// faturası (+), alış iadesi (−). Tutarlar belge kuruyla (<c>ExchangeRate</c>) yerel
 /// para birimine çevrilir.
@@ -176,7 +176,7 @@ public static class ReportRepo
     }
 
     // =======================================================================
-    // Maliyet (M21) — ağırlıklı ortalama alış maliyeti; uygun alış hareketi yoksa
+    // Maliyet — ağırlıklı ortalama alış maliyeti; uygun alış hareketi yoksa
     // ürün kartındaki PurchasePrice kullanılır.
     // =======================================================================
 
@@ -304,7 +304,7 @@ public static class ReportRepo
         public decimal Vat { get; set; }
         public decimal Total => Amount + Vat;
         public decimal Share { get; set; }
-        /// <summary>M21 — <c>Qty × UnitCost</c>.</summary>
+        /// <summary><c>Qty × UnitCost</c>.</summary>
         public decimal Cost { get; set; }
         public decimal Profit => Amount - Cost;
         public decimal Margin => Amount == 0 ? 0 : Math.Round(Profit / Amount * 100m, 2);
@@ -315,7 +315,7 @@ public static class ReportRepo
     /// <summary>Satılan ürünleri ürün bazında toplar. Ürüne bağlı olmayan satırlar ada göre
     /// gruplanır (aynı ada sahip serbest satırlar tek satırda birleşir).
     ///
-    /// <para>M21: <c>Cost = Qty × AvgCosts</c>; stok kartsız (ProductId null) satırlar 0
+    /// <para><c>Cost = Qty × AvgCosts</c>; stok kartsız (ProductId null) satırlar 0
     /// maliyetli sayılır (kâr = net tutar).</para></summary>
     public static List<ProductSalesRow> SalesByProduct(Filter f)
     {
@@ -375,7 +375,7 @@ public static class ReportRepo
         public decimal Vat { get; set; }
         public decimal Total { get; set; }
         public decimal Share { get; set; }
-        /// <summary>M21 — yalnız kategori gruplarında (<see cref="SalesByCategory"/>) ürün
+        /// <summary>Yalnız kategori gruplarında (<see cref="SalesByCategory"/>) ürün
         /// maliyetlerinin toplamıyla doldurulur.</summary>
         public decimal Cost { get; set; }
         public decimal Profit => Amount - Cost;
@@ -392,7 +392,7 @@ public static class ReportRepo
     }
 
     /// <summary>“Kategoriye göre satışlar” — stok kartsız satırlar “(stok kartsız)” başlığında
-    /// toplanır. M21 — kategori maliyeti = içindeki ürünlerin maliyet toplamı.</summary>
+    /// toplanır. Kategori maliyeti = içindeki ürünlerin maliyet toplamı.</summary>
     public static List<GroupRow> SalesByCategory(Filter f)
     {
         // A missing category becomes "—". Free lines already carry "(stok kartsız)" from
@@ -446,7 +446,7 @@ public static class ReportRepo
         return rows;
     }
 
-    /// <summary>M21 — belge başına kâr (satırlar <see cref="SaleLines"/>'tan).</summary>
+    /// <summary>Belge başına kâr (satırlar <see cref="SaleLines"/>'tan).</summary>
     public sealed class InvoiceProfitRow
     {
         public DateTime Date { get; set; }
@@ -563,13 +563,13 @@ public static class ReportRepo
         /// This is never negative. Example: critical level 10 and stock 4 give 6; stock 12 gives 0.
         /// </summary>
         public decimal Missing => Math.Max(0, CriticalLevel - Stock);
-        /// <summary>M21 — ortalama birim maliyet (<see cref="AvgCosts"/>).</summary>
+        /// <summary>Ortalama birim maliyet (<see cref="AvgCosts"/>).</summary>
         public decimal UnitCost { get; set; }
         public decimal Value { get; set; }
         /// <summary>“Hareket görmeyen ürünler” — son satış tarihi ve o günden bu yana geçen gün.</summary>
         public DateTime? LastSale { get; set; }
         public long? DaysIdle { get; set; }
-        /// <summary>M21 — stok devir hızı: <c>Turnover = SoldCost / AvgStockValue</c>
+        /// <summary>Stok devir hızı: <c>Turnover = SoldCost / AvgStockValue</c>
         /// (ortalama stok = dönem başı ve dönem sonu pozitif stok ortalaması);
         /// <c>DaysOfStock = dönem gün sayısı / Turnover</c>. Ortalama stok değeri sıfırsa 0 kalır.</summary>
         public decimal SoldCost { get; set; }
@@ -666,7 +666,7 @@ public static class ReportRepo
         public decimal SystemQty { get; set; }
         public decimal Quantity { get; set; }
         public decimal Difference => Quantity - SystemQty;
-        /// <summary>M21 — farkın ortalama maliyetle tutarı: <c>Difference × UnitCost</c>.</summary>
+        /// <summary>Farkın ortalama maliyetle tutarı: <c>Difference × UnitCost</c>.</summary>
         public decimal UnitCost { get; set; }
         /// <summary>
         /// A positive value means a count surplus and a negative value a shortage. Example: system
@@ -891,7 +891,7 @@ public static class ReportRepo
     }
 
     // =======================================================================
-    // Masraf/Gider + Kâr-Zarar + KDV (M20).
+    // Masraf/Gider + Kâr-Zarar + KDV.
     // =======================================================================
 
     public sealed class ExpenseGroupRow
