@@ -311,7 +311,7 @@ WHERE (@kind IS NULL OR p.Kind=@kind OR p.Kind=2)
 ORDER BY p.Title";
         return cn.Query<Party>(sql, new
         {
-            kind = kind == null ? (int?)null : (int)kind,
+            kind = (int?)kind,
             s = string.IsNullOrWhiteSpace(search) ? null : "%" + search!.Trim() + "%"
         }).ToList();
     }
