@@ -12,7 +12,7 @@ public static class UblBuilder
     static readonly XNamespace Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
     static readonly XNamespace Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
     static readonly XNamespace Ext = "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2";
-    static readonly System.Globalization.CultureInfo Inv_ = System.Globalization.CultureInfo.InvariantCulture;
+    static readonly System.Globalization.CultureInfo Invariant = System.Globalization.CultureInfo.InvariantCulture;
 
     // İhracat faturalarında alıcı olarak yazılan gümrük idaresi bilgileri
     private const string CustomsVkn = "1460415308";
@@ -25,13 +25,13 @@ public static class UblBuilder
         // Profiles are matched as exact, case-sensitive strings. Any other profile gets the
         // ordinary customer block.
         var isExport = doc.Profile == "IHRACAT";
-        var isPass = doc.Profile == "YOLCUBERABERFATURA";
-        var isEArs = doc.Profile == "EARSIVFATURA";
+        var isPassenger = doc.Profile == "YOLCUBERABERFATURA";
+        var isEArchive = doc.Profile == "EARSIVFATURA";
 
         // Amounts are formatted with the invariant culture so the decimal separator is always a
         // dot whatever the machine culture is. They always have two decimals, so 1234.5 becomes
         // "1234.50".
-        XElement Amt(string name, decimal v) => new(Cbc + name, new XAttribute("currencyID", cur), v.ToString("0.00", Inv_));
+        XElement Amt(string name, decimal v) => new(Cbc + name, new XAttribute("currencyID", cur), v.ToString("0.00", Invariant));
 
         var root = new XElement(Inv + "Invoice",
             new XAttribute(XNamespace.Xmlns + "cac", Cac),
@@ -82,7 +82,7 @@ public static class UblBuilder
                         Convert.ToBase64String(Encoding.UTF8.GetBytes(xsltContent))))));
         }
 
-        if (isEArs) // e‑Arşiv: Elektronik Gönderimli Tip
+        if (isEArchive) // e‑Arşiv: Elektronik Gönderimli Tip
             root.Add(new XElement(Cac + "AdditionalDocumentReference", Basic("ID", "ELEKTRONIK"),
                 Basic("IssueDate", doc.Date.ToString("yyyy-MM-dd")), Basic("DocumentTypeCode", "SendingType")));
 
@@ -117,7 +117,7 @@ public static class UblBuilder
                     new XElement(Cac + "PartyLegalEntity",
                         new XElement(Cbc + "RegistrationName", party.Title), new XElement(Cbc + "CompanyID", party.TaxNo ?? "")))));
         }
-        else if (isPass) // Yolcu Beraberi: Alıcı Gerçek Kişi Yolcu
+        else if (isPassenger) // Yolcu Beraberi: Alıcı Gerçek Kişi Yolcu
         {
             // On tourist invoices the party also appears as a Person with the nationality and
             // passport number taken from the document.
@@ -142,7 +142,7 @@ public static class UblBuilder
         if (cur != "TRY")
             root.Add(new XElement(Cac + "PricingExchangeRate",
                 new XElement(Cbc + "SourceCurrencyCode", cur), new XElement(Cbc + "TargetCurrencyCode", "TRY"),
-                new XElement(Cbc + "CalculationRate", doc.ExchangeRate.ToString("0.0000", Inv_))));
+                new XElement(Cbc + "CalculationRate", doc.ExchangeRate.ToString("0.0000", Invariant))));
 
         var taxTotal = new XElement(Cac + "TaxTotal", Amt("TaxAmount", doc.VatTotal));
         // The VAT breakdown has one subtotal per distinct line rate, in ascending order, summed
@@ -167,7 +167,7 @@ public static class UblBuilder
             var p = l.ProductId is long pid ? Repo.Product(pid) : null;
             var xl = new XElement(Cac + "InvoiceLine",
                 Basic("ID", i++),
-                new XElement(Cbc + "InvoicedQuantity", new XAttribute("unitCode", l.UnitCode ?? "C62"), l.Quantity.ToString("0.####", Inv_)),
+                new XElement(Cbc + "InvoicedQuantity", new XAttribute("unitCode", l.UnitCode ?? "C62"), l.Quantity.ToString("0.####", Invariant)),
                 Amt("LineExtensionAmount", l.NetAmount));
             // Export lines always get EXW terms and an empty shipment ID. The customs code is
             // empty when the product has none.
@@ -179,7 +179,7 @@ public static class UblBuilder
             // 0.15.
             if (l.DiscountRate > 0)
                 xl.Add(new XElement(Cac + "AllowanceCharge",
-                    Basic("ChargeIndicator", "false"), Basic("MultiplierFactorNumeric", (l.DiscountRate / 100).ToString("0.####", Inv_)),
+                    Basic("ChargeIndicator", "false"), Basic("MultiplierFactorNumeric", (l.DiscountRate / 100).ToString("0.####", Invariant)),
                     Amt("Amount", l.DiscountAmount), Amt("BaseAmount", l.LineAmount)));
 
             xl.Add(new XElement(Cac + "TaxTotal", Amt("TaxAmount", l.VatAmount),
@@ -200,9 +200,9 @@ public static class UblBuilder
             root.Add(xl);
         }
 
-        var doc2 = new XDocument(new XDeclaration("1.0", "UTF-8", null), root);
+        var xmlDoc = new XDocument(new XDeclaration("1.0", "UTF-8", null), root);
         using var w = new Utf8StringWriter();
-        doc2.Save(w);
+        xmlDoc.Save(w);
         return w.ToString();
     }
 
@@ -232,7 +232,7 @@ public static class UblBuilder
         cat.Add(new XElement(Cac + "TaxScheme", new XElement(Cbc + "Name", "KDV"), new XElement(Cbc + "TaxTypeCode", "0015")));
         return new XElement(Cac + "TaxSubtotal",
             amt("TaxableAmount", taxable), amt("TaxAmount", tax),
-            new XElement(Cbc + "Percent", rate.ToString("0.##", Inv_)), cat);
+            new XElement(Cbc + "Percent", rate.ToString("0.##", Invariant)), cat);
     }
 
     /// <summary>
