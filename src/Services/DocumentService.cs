@@ -160,20 +160,20 @@ VALUES (@DocumentId, @ProductId, @Description, @Quantity, @UnitId, @UnitPrice, @
                 case DocType.SayimFisi:
                     // A count slip moves stock by the difference between counted and system
                     // quantity, not by the quantity itself.
-                    MoveStk(doc.WarehouseId!.Value, l.Difference);
+                    MoveStock(doc.WarehouseId!.Value, l.Difference);
                     break;
                 case DocType.TransferFisi:
                     // A transfer writes two moves of equal size: out of the source warehouse and
                     // into the target.
-                    MoveStk(doc.WarehouseId!.Value, -l.Quantity);
-                    MoveStk(doc.TargetWarehouseId!.Value, l.Quantity);
+                    MoveStock(doc.WarehouseId!.Value, -l.Quantity);
+                    MoveStock(doc.TargetWarehouseId!.Value, l.Quantity);
                     break;
                 default:
-                    MoveStk(doc.WarehouseId!.Value, info.StockSign * l.Quantity);
+                    MoveStock(doc.WarehouseId!.Value, info.StockSign * l.Quantity);
                     break;
             }
 
-            void MoveStk(long wh, decimal qty)
+            void MoveStock(long wh, decimal qty)
             {
                 // Zero quantities write no stock move row.
                 if (qty == 0) return;
@@ -192,9 +192,9 @@ VALUES (@DocumentId, @ProductId, @Description, @Quantity, @UnitId, @UnitPrice, @
     public static void Delete(long id)
     {
         using var cn = Db.Open();
-        // The status is read before the transaction; states 2 and 3 block deletion.
-        var status = cn.ExecuteScalar<int>("SELECT EStatus FROM Documents WHERE Id=@id", new { id });
-        if (status is 2 or 3) throw new InvalidOperationException("Entegratöre gönderilmiş bir e-belge silinemez.");
+        // The status is read before the transaction; Gonderildi and Basarili block deletion.
+        var status = cn.ExecuteScalar<EStatus>("SELECT EStatus FROM Documents WHERE Id=@id", new { id });
+        if (status is EStatus.Gonderildi or EStatus.Basarili) throw new InvalidOperationException("Entegratöre gönderilmiş bir e-belge silinemez.");
         using var tx = cn.BeginTransaction();
         // Only cash moves of POS documents (DocType 20) with Kind 0 and a description starting
         // with "POS satış" are removed, matched by number and party as in Save.
