@@ -21,10 +21,10 @@ public static class SelfTest
 
             var cat = new Category { Name = "İçecek" };
             Repo.Save(cat);
-            var cola = new Product { Name = "Su 0,5 L", Code = "SU05", CategoryId = cat.Id, UnitId = 1, VatRate = 10, PurchasePrice = 4, SalePrice = 10 };
-            Repo.Save(cola, new[] { "8690000000011", "8690000000028" }, Array.Empty<byte[]>());
-            Check("çoklu barkod", Repo.ProductByBarcode("8690000000028")?.Id == cola.Id);
-            Check("menşei varsayılanı TR kaydedilir", Repo.Product(cola.Id)?.Origin == "TR");
+            var water = new Product { Name = "Su 0,5 L", Code = "SU05", CategoryId = cat.Id, UnitId = 1, VatRate = 10, PurchasePrice = 4, SalePrice = 10 };
+            Repo.Save(water, new[] { "8690000000011", "8690000000028" }, Array.Empty<byte[]>());
+            Check("çoklu barkod", Repo.ProductByBarcode("8690000000028")?.Id == water.Id);
+            Check("menşei varsayılanı TR kaydedilir", Repo.Product(water.Id)?.Origin == "TR");
             Check("869 barkod → TR", Product.ResolveOrigin(null, new[] { "8691234567890" }) == "TR"
                 && Product.ResolveOrigin("", new[] { "2000000000015", "8690000000035" }) == "TR");
             Check("869 olmayan barkod menşei boş kalır", string.IsNullOrEmpty(Product.ResolveOrigin(null, new[] { "4006381333931" })));
@@ -62,18 +62,18 @@ public static class SelfTest
             // Açılış fişi → stok 100
             DocumentService.Save(DocumentService.New(DocType.AcilisFisi), new List<DocumentLine>
             {
-                new() { ProductId = cola.Id, Quantity = 100, UnitId = 1, UnitPrice = 4 }
+                new() { ProductId = water.Id, Quantity = 100, UnitId = 1, UnitPrice = 4 }
             });
-            Check("açılış fişi stoğu", Repo.StockOf(cola.Id) == 100);
+            Check("açılış fişi stoğu", Repo.StockOf(water.Id) == 100);
 
             // Satış faturası 12 adet, %5 iskonto → stok 88, toplam 125,40
             var inv = DocumentService.New(DocType.SatisFatura);
             inv.PartyId = party.Id;
             DocumentService.Save(inv, new List<DocumentLine>
             {
-                new() { ProductId = cola.Id, Description = "Su 0,5 L", Quantity = 12, UnitId = 1, UnitPrice = 10, VatRate = 10, DiscountRate = 5 }
+                new() { ProductId = water.Id, Description = "Su 0,5 L", Quantity = 12, UnitId = 1, UnitPrice = 10, VatRate = 10, DiscountRate = 5 }
             });
-            Check("satış faturası stoğu düşer", Repo.StockOf(cola.Id) == 88);
+            Check("satış faturası stoğu düşer", Repo.StockOf(water.Id) == 88);
             Check("fatura toplamı", inv.GrandTotal == 125.40m);
             Check("e-Arşiv numarası", inv.No.StartsWith("MKA") && inv.No.Length == 16);
             Check("cari bakiye", Repo.Party(party.Id).Balance == 125.40m);
@@ -83,16 +83,16 @@ public static class SelfTest
             Repo.Save(shop);
             var tr = DocumentService.New(DocType.TransferFisi);
             tr.TargetWarehouseId = shop.Id;
-            DocumentService.Save(tr, new List<DocumentLine> { new() { ProductId = cola.Id, Quantity = 8, UnitId = 1 } });
-            Check("transfer", Repo.StockOf(cola.Id, 1) == 80 && Repo.StockOf(cola.Id, shop.Id) == 8);
+            DocumentService.Save(tr, new List<DocumentLine> { new() { ProductId = water.Id, Quantity = 8, UnitId = 1 } });
+            Check("transfer", Repo.StockOf(water.Id, 1) == 80 && Repo.StockOf(water.Id, shop.Id) == 8);
 
             // Sayım fişi: gerçek 75, defter 80 → stok 75
             const int snapshot = 80;
             DocumentService.Save(DocumentService.New(DocType.SayimFisi), new List<DocumentLine>
             {
-                new() { ProductId = cola.Id, Quantity = 75, SystemQty = snapshot, UnitId = 1 }
+                new() { ProductId = water.Id, Quantity = 75, SystemQty = snapshot, UnitId = 1 }
             });
-            Check("sayım farkı", Repo.StockOf(cola.Id, 1) == 75);
+            Check("sayım farkı", Repo.StockOf(water.Id, 1) == 75);
 
             // Tahsilat 100, cari bakiye 25,40
             Repo.Save(new CashMove { Kind = CashMoveKind.Tahsilat, AccountId = 1, PartyId = party.Id, Amount = 100 });
@@ -199,12 +199,12 @@ public static class SelfTest
                 && !kt2.FromPref("bozuk|x") && kt2.Preset == KolayTarihPreset.Son3Ay);
 
             // --- Kullanıcı tercihleri — gerçek dosya bozulmasın diye geçici yol ---
-            string pref9 = Path.Combine(AppContext.BaseDirectory, "selftest-prefs.json");
+            string prefsPath = Path.Combine(AppContext.BaseDirectory, "selftest-prefs.json");
             string? prevPath = UserPrefs.FilePath;
             try
             {
-                UserPrefs.FilePath = pref9;
-                File.WriteAllText(pref9, "{ bozuk json");
+                UserPrefs.FilePath = prefsPath;
+                File.WriteAllText(prefsPath, "{ bozuk json");
                 UserPrefs.Reload();                                   // çözümlenemeyen dosya → tercih yok
                 bool fresh = UserPrefs.Get("x") == null && UserPrefs.GetBool("g", true);
                 UserPrefs.Set("x", "1"); UserPrefs.SetBool("g", false);   // dosya baştan oluşturulur
@@ -215,7 +215,7 @@ public static class SelfTest
             {
                 UserPrefs.FilePath = prevPath;
                 UserPrefs.Reload();
-                try { File.Delete(pref9); } catch { }
+                try { File.Delete(prefsPath); } catch { }
             }
 
             // --- Lisans ---
@@ -258,13 +258,13 @@ public static class SelfTest
     /// perakende satış fişi (tür 20) zinciri, konsol raporları, panel, tekrar başlatma, INI ve veritabanı yolu.</summary>
     private static void PosChecks(Action<string, bool> Check)
     {
-        static bool T(Microsoft.Data.Sqlite.SqliteConnection cn, string t) =>
+        static bool TableExists(Microsoft.Data.Sqlite.SqliteConnection cn, string t) =>
             cn.ExecuteScalar<long>("SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name=@t", new { t }) == 1;
 
         using (var cn = Db.Open())
         {
             Check("POS tabloları (Cashiers, Devices, PosShifts)",
-                T(cn, "Cashiers") && T(cn, "Devices") && T(cn, "PosShifts"));
+                TableExists(cn, "Cashiers") && TableExists(cn, "Devices") && TableExists(cn, "PosShifts"));
             Check("POS kolonları (Documents.Pos*/ExternalId, Products.PosQuick)",
                 new[] { "PosDeviceId", "PosCashierId", "PosShiftId2", "ExternalId" }.All(c => Db.HasColumn(cn, "Documents", c))
                 && Db.HasColumn(cn, "Products", "PosQuick"));
@@ -411,16 +411,16 @@ public static class SelfTest
         var rpc = new Party { Title = "Rapor Müşteri", Kind = PartyKind.Musteri };
         Repo.Save(rpc);
         // 10 × 50 ve 10 × 70 alış (ağırlıklı ort. 60); 5 × 60 alış iadesi
-        wm(DocType.AlisFatura, rsupp.Id, now, 10, 50, 20, rp.Id);
-        wm(DocType.AlisFatura, rsupp.Id, now, 10, 70, 20, rp.Id);
-        wm(DocType.AlisIadeFatura, rsupp.Id, now, 5, 60, 20, rp.Id);
-        wm(DocType.SatisFatura, rpc.Id, now, 8, 100, 20, rp.Id);      // 8 × 100 satış
-        wm(DocType.SatisIadeFatura, rpc.Id, now, 2, 100, 20, rp.Id);  // 2 × 100 iade → net 6 × 100
+        SaveDocument(DocType.AlisFatura, rsupp.Id, now, 10, 50, 20, rp.Id);
+        SaveDocument(DocType.AlisFatura, rsupp.Id, now, 10, 70, 20, rp.Id);
+        SaveDocument(DocType.AlisIadeFatura, rsupp.Id, now, 5, 60, 20, rp.Id);
+        SaveDocument(DocType.SatisFatura, rpc.Id, now, 8, 100, 20, rp.Id);      // 8 × 100 satış
+        SaveDocument(DocType.SatisIadeFatura, rpc.Id, now, 2, 100, 20, rp.Id);  // 2 × 100 iade → net 6 × 100
         Repo.Save(new Expense { CategoryId = 1, AccountId = 1, Amount = 120, VatRate = 20, Description = "Rapor masrafı" });
 
         var f = new ReportRepo.Filter(now, now, null, rcat.Id, null);
-        var total = ReportRepo.AvgCosts(now);
-        Check("rapor: ağırlıklı ort. maliyet", total[rp.Id] == 60);
+        var avgCosts = ReportRepo.AvgCosts(now);
+        Check("rapor: ağırlıklı ort. maliyet", avgCosts[rp.Id] == 60);
         var byProduct = ReportRepo.SalesByProduct(f);
         Check("rapor: ürün bazında satış (net)", byProduct.Count == 1 && byProduct[0].Qty == 6 && byProduct[0].Amount == 600
             && byProduct[0].Vat == 120 && byProduct[0].Total == 720 && byProduct[0].Share == 100);
@@ -436,9 +436,9 @@ public static class SelfTest
         // Alacak yaşlandırma: 1000 (100 gün), 500 (45 gün), 300 (10 gün) satış; 1200 tahsilat en eskiden kapanır
         var ragp = new Party { Title = "Yaşlandırma Müşteri", Kind = PartyKind.Musteri };
         Repo.Save(ragp);
-        wm(DocType.SatisFatura, ragp.Id, now.AddDays(-100), 1, 1000, 0);
-        wm(DocType.SatisFatura, ragp.Id, now.AddDays(-45), 1, 500, 0);
-        wm(DocType.SatisFatura, ragp.Id, now.AddDays(-10), 1, 300, 0);
+        SaveDocument(DocType.SatisFatura, ragp.Id, now.AddDays(-100), 1, 1000, 0);
+        SaveDocument(DocType.SatisFatura, ragp.Id, now.AddDays(-45), 1, 500, 0);
+        SaveDocument(DocType.SatisFatura, ragp.Id, now.AddDays(-10), 1, 300, 0);
         Repo.Save(new CashMove { Kind = CashMoveKind.Tahsilat, AccountId = 1, PartyId = ragp.Id, Amount = 1200 });
         var ag = ReportRepo.ReceivableAging(now, ragp.Id);
         Check("rapor: alacak yaşlandırma (FIFO)", ag.Count == 1 && ag[0].D0_30 == 300 && ag[0].D31_60 == 300 && ag[0].D61_90 == 0
@@ -466,7 +466,7 @@ public static class SelfTest
             && csv.Contains("TOPLAM;;;6,00;600,00;120,00;720,00;100"));
         Check("rapor: HTML yazdırma", ReportsView.ToHtml(sBp, rows, "test").Contains("600,00"));
     }
-    internal static void wm(DocType t, long party, DateTime date, decimal qty, decimal price, decimal vat = 20m, long? product = null)
+    internal static void SaveDocument(DocType t, long party, DateTime date, decimal qty, decimal price, decimal vat = 20m, long? product = null)
     {
         var d = DocumentService.New(t);
         d.PartyId = party;
