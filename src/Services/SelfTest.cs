@@ -104,7 +104,7 @@ public static class SelfTest
             Repo.Save(new Expense { CategoryId = 2, AccountId = 1, Amount = 10, Description = "Kira payı" });
             var accs = Repo.CashAccounts();
             Check("kasa bakiyesi", accs.First(a => a.Id == 1).Balance == 50 && accs.First(a => a.Id == bank.Id).Balance == 40);
-            Check("IBAN doğrulama", BelvoRo.Views.Editors.IbanValid("TR330006100519786457841326"));
+            Check("IBAN doğrulama", Editors.IbanValid("TR330006100519786457841326"));
 
             // Ekstre bakiyesi = cari bakiyesi
             var statement = Repo.Statement(party.Id);
@@ -320,8 +320,7 @@ public static class SelfTest
 
         var ps = DocumentService.New(DocType.PerakendeSatis);
         DocumentService.Save(ps, new List<DocumentLine> { new() { ProductId = prod.Id, Description = "POS Ürünü", Quantity = 2, UnitId = 1, UnitPrice = 50, VatRate = 20 } });
-        var loaded = DocumentService.Load(ps.Id);
-        var doc = loaded.Doc; var lines = loaded.Lines;
+        var (doc, lines) = DocumentService.Load(ps.Id);
         Check("POS fişi kaydı (tür 20, Perakende Müşteri)", doc.DocType == DocType.PerakendeSatis && doc.PartyId == walkIn
             && doc.GrandTotal == 120m && lines.Count == 1 && ps.No.StartsWith("PSX" + DateTime.Today.Year)
             && Repo.StockOf(prod.Id) == -2);
