@@ -34,7 +34,7 @@ public static class DefaultDataService
         "GR", "G", "KG", "MG", "LT", "L", "ML", "CL", "CC", "CM", "MM", "MT", "M", "GRAM", "LITRE"
     };
 
-    private static readonly HashSet<string> Lower = new(StringComparer.OrdinalIgnoreCase) { "VE", "İLE", "ILE", "VEYA" };
+    private static readonly HashSet<string> Connectives = new(StringComparer.OrdinalIgnoreCase) { "VE", "İLE", "ILE", "VEYA" };
 
     public sealed class Info
     {
@@ -394,7 +394,7 @@ VALUES (@groupId, @pid, @Label, @Color, @display, @img, @order)",
             bool keepLower = UnitWords.Contains(w) || w.Any(char.IsDigit) || (start > 0 && (s[start - 1] == '\'' || s[start - 1] == '\u2019'));
             // Connectives are lowercased only after the first word, so a name that starts with
             // "VE" keeps its capital.
-            if (keepLower || (!first && Lower.Contains(w))) sb.Append(w.ToLower(ci));
+            if (keepLower || (!first && Connectives.Contains(w))) sb.Append(w.ToLower(ci));
             else
             {
                 // Two to four letters with no vowel are kept in capitals, so "UHT" and "BPA" stay
