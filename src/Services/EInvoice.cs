@@ -265,7 +265,7 @@ namespace BelvoRo.Services
             // The token is cached in static fields and shared by every caller; concurrent first
             // calls may each fetch a token, and the last one written wins.
             if (_token != null && DateTime.Now < _tokenExpires) return _token;
-            var pairs = new System.Collections.Generic.Dictionary<string, string>
+            var pairs = new Dictionary<string, string>
             {
                 ["grant_type"] = "password",
                 ["username"] = AppSettings.Username,
