@@ -67,7 +67,7 @@ public sealed class KolayTarih : UserControl
             Content = content,
             ToolTip = "Tarih aralığı (Alt+↓)",
         };
-        AutomationProperties_SetName(_box, "Kolay Tarih");
+        AutomationProperties.SetName(_box, "Kolay Tarih");
         _box.Click += (_, _) =>
         {
             if (_popup.IsOpen) { Close(); return; }
@@ -94,7 +94,7 @@ public sealed class KolayTarih : UserControl
                 Content = PresetName(p),
                 Style = Res<Style>("KolayTarihItem"),
             };
-            AutomationProperties_SetName(btn, PresetName(p));
+            AutomationProperties.SetName(btn, PresetName(p));
             var p0 = p;
             btn.Click += (_, _) =>
             {
@@ -442,10 +442,5 @@ public sealed class KolayTarih : UserControl
     {
         _name.Text = PresetName(Preset);
         _range.Text = FormatRange(From, To);
-    }
-
-    private static void AutomationProperties_SetName(DependencyObject d, string name)
-    {
-        AutomationProperties.SetName(d, name);
     }
 }
