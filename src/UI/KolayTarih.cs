@@ -95,11 +95,10 @@ public sealed class KolayTarih : UserControl
                 Style = Res<Style>("KolayTarihItem"),
             };
             AutomationProperties.SetName(btn, PresetName(p));
-            var p0 = p;
             btn.Click += (_, _) =>
             {
-                if (p0 == KolayTarihPreset.Ozel) { ShowCustom(); return; }
-                SetPreset(p0);
+                if (p == KolayTarihPreset.Ozel) { ShowCustom(); return; }
+                SetPreset(p);
                 Close();
             };
             _items[p] = btn;

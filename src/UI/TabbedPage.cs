@@ -43,11 +43,9 @@ public sealed class TabbedPage : UserControl
         var group = "Tabs." + prefKey + "." + GetHashCode();
         foreach (var t in tabs)
         {
-            // Copy of the loop variable captured by the Checked handler below.
-            var t0 = t;
-            var rb = new RadioButton { Content = t0.Header, Style = Shell.Res<Style>("PageTab"), GroupName = group };
-            rb.Checked += (_, _) => Show(t0);
-            _buttons[t0.Key] = rb;
+            var rb = new RadioButton { Content = t.Header, Style = Shell.Res<Style>("PageTab"), GroupName = group };
+            rb.Checked += (_, _) => Show(t);
+            _buttons[t.Key] = rb;
             bar.Children.Add(rb);
         }
         var barBorder = new Border
