@@ -24,7 +24,7 @@ public sealed class SignToBrushConverter : IValueConverter
         var v = value is decimal d ? d : 0m;
         var key = v > 0 ? "SuccessTextBrush" : v < 0 ? "DestructiveTextBrush" : "TextFaintBrush";
         // Gray is the fallback when the resource key is missing or not a Brush.
-        return System.Windows.Application.Current.TryFindResource(key) as Brush ?? Brushes.Gray;
+        return Application.Current.TryFindResource(key) as Brush ?? Brushes.Gray;
     }
     public object ConvertBack(object value, Type t, object p, CultureInfo c) => Binding.DoNothing;
 }

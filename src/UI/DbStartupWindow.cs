@@ -76,8 +76,8 @@ public sealed class DbStartupWindow : Window
 
     // One reusable glyph element: a Path stretched to the given square size with the given fill.
 
-    static Path Glyph(string data, double size, System.Windows.Media.Brush fill)
-        => new() { Data = System.Windows.Media.Geometry.Parse(data), Width = size, Height = size, Stretch = System.Windows.Media.Stretch.Uniform, Fill = fill };
+    static Path Glyph(string data, double size, Brush fill)
+        => new() { Data = Geometry.Parse(data), Width = size, Height = size, Stretch = Stretch.Uniform, Fill = fill };
 
     /// <summary>
     /// Fill is bound as a resource reference, so the glyph follows theme changes; the transparent
@@ -85,7 +85,7 @@ public sealed class DbStartupWindow : Window
     /// </summary>
     static Path Glyph(string data, double size, string brushKey)
     {
-        var g = Glyph(data, size, System.Windows.Media.Brushes.Transparent);
+        var g = Glyph(data, size, Brushes.Transparent);
         g.SetResourceReference(Path.FillProperty, brushKey);
         return g;
     }
@@ -93,7 +93,7 @@ public sealed class DbStartupWindow : Window
     /// <summary>
     /// Alpha is 0-255, so 30 is about 12% white, 51 about 20% and 204 about 80%.
     /// </summary>
-    static SolidColorBrush White(byte alpha) => new(System.Windows.Media.Color.FromArgb(alpha, 255, 255, 255));
+    static SolidColorBrush White(byte alpha) => new(Color.FromArgb(alpha, 255, 255, 255));
 
     DbStartupWindow(string? missingPath)
     {
@@ -111,15 +111,15 @@ public sealed class DbStartupWindow : Window
         Background = Brushes.Transparent;
         ResizeMode = ResizeMode.NoResize;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        SetResourceReference(System.Windows.Controls.Control.FontFamilyProperty, "UiFont");
+        SetResourceReference(Control.FontFamilyProperty, "UiFont");
         ShowInTaskbar = true;
         try { Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Assets/app.ico")); }
         catch { }
 
         // banner gradient - amber/orange when the shared database is unreachable, green/teal otherwise
         var (bLight, bDark) = unreachable
-            ? (System.Windows.Media.Color.FromRgb(245, 158, 11), System.Windows.Media.Color.FromRgb(234, 88, 12))
-            : (System.Windows.Media.Color.FromRgb(16, 185, 129), System.Windows.Media.Color.FromRgb(13, 148, 136));
+            ? (Color.FromRgb(245, 158, 11), Color.FromRgb(234, 88, 12))
+            : (Color.FromRgb(16, 185, 129), Color.FromRgb(13, 148, 136));
 
         var stack = new StackPanel();
 
@@ -194,7 +194,7 @@ public sealed class DbStartupWindow : Window
         {
             Text = unreachable ? missingPath : AppContext.BaseDirectory,
             IsReadOnly = true, BorderThickness = new Thickness(0), Background = Brushes.Transparent, Padding = new Thickness(0),
-            FontFamily = new System.Windows.Media.FontFamily("Cascadia Mono, Consolas"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
+            FontFamily = new FontFamily("Cascadia Mono, Consolas"), FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center
         };
         pathBox.SetResourceReference(Control.ForegroundProperty, "TextSecondaryBrush");

@@ -104,7 +104,7 @@ public sealed class FormBuilder
             else pi.SetValue(_source, (long?)id);
         }
 
-        var box = new TextBox { IsReadOnly = true, Cursor = System.Windows.Input.Cursors.Hand,
+        var box = new TextBox { IsReadOnly = true, Cursor = Cursors.Hand,
             Tag = emptyText ?? "Cari seçmek için tıklayın (F4)" };
         var pick = new Button { Content = "…", MinWidth = 40, Margin = new Thickness(6, 0, 0, 0),
             ToolTip = "Cari seç (F4)" };

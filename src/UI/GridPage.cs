@@ -215,9 +215,9 @@ public sealed class GridPage : UserControl
 
     private sealed class BoolTextConverter : IValueConverter
     {
-        public object Convert(object value, Type t, object? p, System.Globalization.CultureInfo c)
+        public object Convert(object value, Type t, object? p, CultureInfo c)
             => value is bool b && b ? "●" : "";
-        public object ConvertBack(object value, Type t, object? p, System.Globalization.CultureInfo c)
+        public object ConvertBack(object value, Type t, object? p, CultureInfo c)
             => Binding.DoNothing;
     }
 

@@ -431,8 +431,8 @@ public sealed class KolayTarih : UserControl
         // parent, so sources such as text runs still reach the trigger.
         for (var cur = d; cur != null;
              cur = cur is Visual || cur is System.Windows.Media.Media3D.Visual3D
-                 ? System.Windows.Media.VisualTreeHelper.GetParent(cur)
-                 : System.Windows.LogicalTreeHelper.GetParent(cur))
+                 ? VisualTreeHelper.GetParent(cur)
+                 : LogicalTreeHelper.GetParent(cur))
             if (ReferenceEquals(cur, ancestor)) return true;
         return false;
     }
