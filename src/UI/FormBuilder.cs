@@ -101,7 +101,7 @@ public sealed class FormBuilder
         {
             // A plain long cannot hold null, so clearing writes 0. A long? gets null.
             if (pi.PropertyType == typeof(long)) pi.SetValue(_source, id ?? 0L);
-            else pi.SetValue(_source, (long?)id);
+            else pi.SetValue(_source, id);
         }
 
         var box = new TextBox { IsReadOnly = true, Cursor = Cursors.Hand,

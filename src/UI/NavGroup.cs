@@ -148,8 +148,7 @@ public sealed class NavGroup
         // Kapanırken ScaleY 1→0 (alttan yukarı toparlanma hissi) ve sonunda Visibility=Collapsed.
         Body.Visibility = Visibility.Visible;
         var easing = new CubicEase { EasingMode = EasingMode.EaseOut };
-        var dur    = AnimDuration;
-        var sAnim  = new DoubleAnimation(open ? 1 : 0, dur) { EasingFunction = easing };
+        var sAnim  = new DoubleAnimation(open ? 1 : 0, AnimDuration) { EasingFunction = easing };
         // If the group is reopened before the close animation finishes, this check keeps the body
         // visible.
         if (!open)
@@ -161,6 +160,6 @@ public sealed class NavGroup
 
         _scale.BeginAnimation(ScaleTransform.ScaleYProperty, sAnim);
         Body.BeginAnimation(UIElement.OpacityProperty,
-            new DoubleAnimation(open ? 1 : 0, dur) { EasingFunction = easing });
+            new DoubleAnimation(open ? 1 : 0, AnimDuration) { EasingFunction = easing });
     }
 }
