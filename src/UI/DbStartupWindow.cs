@@ -299,10 +299,10 @@ public sealed class DbStartupWindow : Window
     void AddCard(StackPanel target, string icon, string iconBg, string iconFg, string title, string desc, Action click, bool primary = false)
     {
         var row = new DockPanel();
-        var med = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 14, 0), Child = Glyph(icon, 18, iconFg) };
-        med.SetResourceReference(Border.BackgroundProperty, iconBg);
-        DockPanel.SetDock(med, Dock.Left);
-        row.Children.Add(med);
+        var iconBox = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(10), Margin = new Thickness(0, 0, 14, 0), Child = Glyph(icon, 18, iconFg) };
+        iconBox.SetResourceReference(Border.BackgroundProperty, iconBg);
+        DockPanel.SetDock(iconBox, Dock.Left);
+        row.Children.Add(iconBox);
         var chev = Glyph(ChevronIcon, 14, primary ? "AccentBrush" : "TextFaintBrush");
         chev.Margin = new Thickness(12, 0, 0, 0);
         DockPanel.SetDock(chev, Dock.Right);

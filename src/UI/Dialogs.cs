@@ -28,7 +28,7 @@ public static class Dialogs
         // Alt şerit: hata metni + Vazgeç/Kaydet.
         var bar = new Border { Padding = new Thickness(24, 14, 24, 18), BorderThickness = new Thickness(0, 1, 0, 0) };
         bar.SetResourceReference(Border.BorderBrushProperty, "SubtleBrush");
-        var barStack = new DockPanel();
+        var barRow = new DockPanel();
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
             FontSize = 12.5, Margin = new Thickness(0, 0, 12, 0) };
         error.SetResourceReference(TextBlock.ForegroundProperty, "DestructiveTextBrush");
@@ -40,9 +40,9 @@ public static class Dialogs
         actions.Children.Add(ok);
         // The buttons go in before the error text so they dock right. The error text, as the last
         // child, takes the remaining width and wraps there.
-        barStack.Children.Add(actions);
-        barStack.Children.Add(error);
-        bar.Child = barStack;
+        barRow.Children.Add(actions);
+        barRow.Children.Add(error);
+        bar.Child = barRow;
         DockPanel.SetDock(bar, Dock.Bottom);
         root.Children.Add(bar);
 
