@@ -1,9 +1,10 @@
 namespace BelvoRo.Views
 {
     /// <summary>
-    /// Each member is one bit, so a report can combine several filters with bitwise OR.
+    /// RF names the filters a report offers. Each member is one bit, so a report can combine
+    /// several filters with bitwise OR.
     /// </summary>
-    [System.Flags]
+    [Flags]
     public enum RF
     {
         None = 0,
@@ -26,10 +27,7 @@ namespace BelvoRo.Views
     {
         Text, Date, Money, Qty, Pct, Int, Rate, Num
     }
-}
 
-namespace BelvoRo.Views
-{
     /// <summary>Rapor sütunu: başlık, satır özelliği, tür, genişlik (0 = kalan alan), toplanır mı.</summary>
     public sealed record RC(string Header, string Path, RK Kind, double Width, bool Sum = false);
 
@@ -38,9 +36,9 @@ namespace BelvoRo.Views
         BelvoRo.Data.PartyKind? PartyKind = null);
 
     /// <summary>Rapor sonucu: satırlar, toplam satırı düzeltmesi, tablo altı notu, toplam satırı istenmiyor mu.</summary>
-    public sealed record RD(System.Collections.IEnumerable Rows, System.Action<System.Collections.Generic.Dictionary<string, object?>>? FixTotals = null,
+    public sealed record RD(System.Collections.IEnumerable Rows, Action<Dictionary<string, object?>>? FixTotals = null,
         string? Note = null, bool NoTotals = false);
 
     /// <summary>Rapor tanımı.</summary>
-    public sealed record ReportDef(string Key, string Title, string Subtitle, RF Filters, RC[] Cols, System.Func<RP, RD> Run);
+    public sealed record ReportDef(string Key, string Title, string Subtitle, RF Filters, RC[] Cols, Func<RP, RD> Run);
 }
