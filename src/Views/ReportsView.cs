@@ -146,7 +146,7 @@ public sealed class ReportsView : ContentControl
         root.Children.Add(right);
 
         // Toplam satırı kalın ve farklı zeminle gösterilir.
-        var rs = new Style(typeof(DataGridRow), (Style?)Shell.Res<Style>(typeof(DataGridRow)));
+        var rs = new Style(typeof(DataGridRow), Shell.Res<Style>(typeof(DataGridRow)));
         // Binds to the dictionary indexer, so the trigger reads each row's TotalKey entry
         // directly.
         var tr = new DataTrigger { Binding = new Binding("[" + TotalKey + "]"), Value = true };
@@ -275,7 +275,7 @@ public sealed class ReportsView : ContentControl
         {
             col.ElementStyle = Shell.Res<Style>("CellRight");
             col.HeaderStyle = new Style(typeof(DataGridColumnHeader),
-                (Style?)Shell.Res<Style>(typeof(DataGridColumnHeader)));
+                Shell.Res<Style>(typeof(DataGridColumnHeader)));
             col.HeaderStyle.Setters.Add(new Setter(HorizontalContentAlignmentProperty, HorizontalAlignment.Right));
         }
         return col;
@@ -308,7 +308,6 @@ public sealed class ReportsView : ContentControl
         var filter = new Filter(_range.From, _range.To, _current.Filters.HasFlag(RF.Depo) ? Id(_depo) : null,
             _current.Filters.HasFlag(RF.Kategori) ? Id(_kategori) : null,
             _current.Filters.HasFlag(RF.Musteri) || _current.Filters.HasFlag(RF.Tedarikci) ? Id(_cari) : null);
-        var bucket = _bucketValue;
         // The fallbacks match the defaults chosen in BuildFilters: top 10 here, and 90 days at
         // index 2 below.
         int top = _top.SelectedItem is Option { Value: int n } ? n : 10;
@@ -316,7 +315,7 @@ public sealed class ReportsView : ContentControl
         // sorts by highest quantity.
         bool best = _best.SelectedItem is not Option { Value: false };
         int days = _days.SelectedItem is Option { Value: int d } ? d : 90;
-        return new RP(filter, bucket, top, best, days, party);
+        return new RP(filter, _bucketValue, top, best, days, party);
     }
 
     private void Run()
@@ -332,11 +331,11 @@ public sealed class ReportsView : ContentControl
             _grid.ItemsSource = _rows;
             // Counts only data rows, leaving out the appended total and any repository rows
             // flagged as totals.
-            int data_rows = _rows.Count(r => r[TotalKey] is not true);
+            int dataRows = _rows.Count(r => r[TotalKey] is not true);
             var span = _current.Filters.HasFlag(RF.Range)
                 ? $"  ·  {KolayTarih.PresetName(_range.Preset)}: {KolayTarih.FormatRange(_range.From, _range.To)}"
                 : _current.Filters.HasFlag(RF.AsOf) ? $"  ·  {(_range.To > DateTime.Today ? DateTime.Today : _range.To):dd.MM.yyyy} itibarıyla" : "";
-            _footer.Text = $"{data_rows} satır{span}" + (data.Note == null ? "" : "\n" + data.Note);
+            _footer.Text = $"{dataRows} satır{span}" + (data.Note == null ? "" : "\n" + data.Note);
         }
         catch (Exception ex)
         {
