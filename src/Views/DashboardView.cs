@@ -3,13 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using BelvoRo.Data;
 using BelvoRo.UI;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaToolTipService = System.Windows.Controls.ToolTipService;
 using Orientation = System.Windows.Controls.Orientation;
 using Cursors = System.Windows.Input.Cursors;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using Path = System.IO.Path;
-using Stretch = System.Windows.Media.Stretch;
 
 namespace BelvoRo.Views;
 
@@ -80,14 +75,14 @@ public sealed class DashboardView : ContentControl
         // Her çizimde dönem seçici önceki kapsayıcısından ayrılıp yeniden yerleştirilir.
         var leftStack = new StackPanel();
         (_range.Parent as Panel)?.Children.Remove(_range);
-        var leftStack_row = new StackPanel { Orientation = Orientation.Horizontal };
-        leftStack_row.Children.Add(new TextBlock
+        var greetingRow = new StackPanel { Orientation = Orientation.Horizontal };
+        greetingRow.Children.Add(new TextBlock
         {
             Text = Greeting(), Style = Shell.Res<Style>("PageTitle"),
             VerticalAlignment = VerticalAlignment.Center
         });
-        leftStack_row.Children.Add(_range);
-        leftStack.Children.Add(leftStack_row);
+        greetingRow.Children.Add(_range);
+        leftStack.Children.Add(greetingRow);
 
         var date = Dialogs.Text(DateTime.Today.ToString("dd MMMM yyyy, dddd"), 12.5, "TextMutedBrush", null);
         date.Margin = new Thickness(0, 4, 0, 0);
