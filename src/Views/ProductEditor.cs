@@ -24,7 +24,7 @@ public static class ProductEditor
         // A copy starts with no barcodes, since barcodes must be unique across products.
         var barcodes = new ObservableCollection<string>(id is long i2 && !copy ? Repo.Barcodes(i2) : new List<string>());
         // A copy keeps the images, which are saved again under the new product.
-        var images = new ObservableCollection<byte[]>(id is long i3 ? Repo.Images(i3).Select(i => i.Item2) : Array.Empty<byte[]>());
+        var images = new ObservableCollection<byte[]>(id is long i3 ? Repo.Images(i3).Select(i => i.Data) : Array.Empty<byte[]>());
         // Clearing Id makes Save insert a new product; the code is cleared so the next line can
         // assign a fresh automatic one.
         if (copy) { p.Id = 0; p.Name += " (kopya)"; p.Code = null; }
@@ -68,15 +68,13 @@ public static class ProductEditor
         var right = new StackPanel { Margin = new Thickness(24, 0, 0, 0) };
         right.Children.Add(new TextBlock { Text = "Resimler", Style = Shell.Res<Style>("SectionTitle") });
         right.Children.Add(ImageGallery(images));
-        var barT = new TextBlock { Text = "Barkodlar", Style = Shell.Res<Style>("SectionTitle"), Margin = new Thickness(0, 18, 0, 10) };
-        right.Children.Add(barT);
+        right.Children.Add(new TextBlock { Text = "Barkodlar", Style = Shell.Res<Style>("SectionTitle"), Margin = new Thickness(0, 18, 0, 10) });
         right.Children.Add(BarcodeList(barcodes, p.Id, () => { p.Origin = "TR"; origin.SelectedValue = "TR"; }));
 
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.25, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        var left = form.Build(2);
-        grid.Children.Add(left);
+        grid.Children.Add(form.Build(2));
         Grid.SetColumn(right, 1);
         grid.Children.Add(right);
 
@@ -92,7 +90,7 @@ public static class ProductEditor
     private static FrameworkElement ImageGallery(ObservableCollection<byte[]> images)
     {
         var thumbs = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
-        var main = new System.Windows.Controls.Image { Stretch = Stretch.Uniform };
+        var main = new Image { Stretch = Stretch.Uniform };
         var placeholder = Dialogs.Text("Resim yok", 12, "TextFaintBrush");
         placeholder.HorizontalAlignment = HorizontalAlignment.Center; placeholder.VerticalAlignment = VerticalAlignment.Center;
         var preview = new Border { Height = 190, CornerRadius = new CornerRadius(8), Padding = new Thickness(6) };
@@ -114,8 +112,8 @@ public static class ProductEditor
                 var th = new Border
                 {
                     Width = 52, Height = 52, CornerRadius = new CornerRadius(6), Margin = new Thickness(0, 0, 6, 6),
-                    Cursor = System.Windows.Input.Cursors.Hand, BorderThickness = new Thickness(2),
-                    Child = new System.Windows.Controls.Image { Source = ToBitmap(images[i]), Stretch = Stretch.UniformToFill },
+                    Cursor = Cursors.Hand, BorderThickness = new Thickness(2),
+                    Child = new Image { Source = ToBitmap(images[i]), Stretch = Stretch.UniformToFill },
                     ToolTip = i == 0 ? "Ana resim" : "Tıkla: göster · Sağ tık: ana resim yap",
                 };
                 th.SetResourceReference(Border.BorderBrushProperty, i == selected ? "AccentBrush" : "SubtleBrush");
@@ -170,9 +168,8 @@ public static class ProductEditor
         {
             list.Children.Clear();
             if (barcodes.Count == 0) list.Children.Add(Dialogs.Text("Henüz barkod eklenmedi", 12, "TextFaintBrush"));
-            foreach (var bc in barcodes)
+            foreach (var code in barcodes)
             {
-                var code = bc;
                 var rm = new Button
                 {
                     Content = Shell.Icon("M19,6.41L17.59,5L12,10.59L6.41,5L5,6.41L10.59,12L5,17.59L6.41,19L12,13.41L17.59,19L19,17.59L13.41,12L19,6.41Z", 10, "TextMutedBrush"), Style = Shell.Res<Style>("GhostButton"),
@@ -181,7 +178,7 @@ public static class ProductEditor
                 rm.Click += (_, _) => { barcodes.Remove(code); Draw(); };
                 DockPanel.SetDock(rm, Dock.Right);
                 var txt = Dialogs.Text(code, 13.5, "TextPrimaryBrush");
-                txt.FontFamily = new System.Windows.Media.FontFamily("Consolas");
+                txt.FontFamily = new FontFamily("Consolas");
                 txt.VerticalAlignment = VerticalAlignment.Center;
                 var row = new Border { Padding = new Thickness(10, 6, 6, 6), CornerRadius = new CornerRadius(6),
                     Child = new DockPanel { Children = { rm, txt } } };
@@ -194,9 +191,9 @@ public static class ProductEditor
         var input = new TextBox { Tag = "Barkod okutun veya yazın, Enter" };
         var add = new Button { Content = "Ekle", Margin = new Thickness(8, 0, 0, 0) };
         var gen = new Button { Content = "Üret", Margin = new Thickness(8, 0, 0, 0), ToolTip = "Firma içi EAN-13 barkod üret (2 ile başlar)" };
-        var add2 = new DockPanel();
+        var inputRow = new DockPanel();
         DockPanel.SetDock(gen, Dock.Right); DockPanel.SetDock(add, Dock.Right);
-        add2.Children.Add(gen); add2.Children.Add(add); add2.Children.Add(input);
+        inputRow.Children.Add(gen); inputRow.Children.Add(add); inputRow.Children.Add(input);
 
         void Commit()
         {
@@ -225,7 +222,7 @@ public static class ProductEditor
         gen.Click += (_, _) => { input.Text = GenerateEan13(); Commit(); };
 
         Draw();
-        return new StackPanel { Children = { add2, list } };
+        return new StackPanel { Children = { inputRow, list } };
     }
 
     private static string GenerateEan13()
@@ -270,7 +267,7 @@ public static class ProductEditor
         // gets 0.5 and becomes 900×600.
         double ratio = Math.Min(1, maxSide / Math.Max(src.PixelWidth, src.PixelHeight));
         System.Windows.Media.Imaging.BitmapSource img = ratio < 1
-            ? new System.Windows.Media.Imaging.TransformedBitmap(src, new System.Windows.Media.ScaleTransform(ratio, ratio))
+            ? new System.Windows.Media.Imaging.TransformedBitmap(src, new ScaleTransform(ratio, ratio))
             : src;
         var enc = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 85 };
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(img));
