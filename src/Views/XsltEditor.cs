@@ -29,7 +29,7 @@ public static class XsltEditor
         var code = new TextBox { Text = t.Content, AcceptsReturn = true, AcceptsTab = true, FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 12.5, VerticalContentAlignment = VerticalAlignment.Top, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, TextWrapping = TextWrapping.NoWrap };
         var status = Dialogs.Text("", 12, "TextMutedBrush");
         status.TextWrapping = TextWrapping.Wrap;
-        var browser = new System.Windows.Controls.WebBrowser();
+        var browser = new WebBrowser();
 
         // Rebuilds the preview. Validation runs first, so an invalid stylesheet only updates the
         // status line and the browser keeps its last good render.
@@ -62,7 +62,7 @@ public static class XsltEditor
         var preview = new Button { Content = "Önizle (F5)" };
         preview.Click += (_, _) => build();
 
-        var bar = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+        var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
         bar.Children.Add(load); bar.Children.Add(save); bar.Children.Add(preview);
 
         // The height follows the main window with a floor of 360. For example, a 1000 px window
@@ -73,7 +73,7 @@ public static class XsltEditor
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.Children.Add(code);
         var previewBorder = new Border { CornerRadius = new CornerRadius(8), Background = System.Windows.Media.Brushes.White, ClipToBounds = true, Child = browser };
-        System.Windows.Controls.Grid.SetColumn(previewBorder, 2);
+        Grid.SetColumn(previewBorder, 2);
         grid.Children.Add(previewBorder);
 
         var body = new StackPanel { Children = { head, bar, grid, status } };
