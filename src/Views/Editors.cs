@@ -8,7 +8,7 @@ namespace BelvoRo.Views;
 
 public static class Editors
 {
-    public static Task<bool> Simple<T>(string title, T item, System.Action<T> save, System.Action<FormBuilder> build) where T : class
+    public static Task<bool> Simple<T>(string title, T item, Action<T> save, Action<FormBuilder> build) where T : class
     {
         var f = new FormBuilder(item);
         build(f);
@@ -90,7 +90,7 @@ public static class Editors
                         r.Value.EInvoice ? Shell.Kind.Success : Shell.Kind.Info);
                 }
             }
-            catch (System.Exception ex) { await Shell.Alert("Sorgu başarısız", ex.Message, Shell.Kind.Error); }
+            catch (Exception ex) { await Shell.Alert("Sorgu başarısız", ex.Message, Shell.Kind.Error); }
             finally { query.IsEnabled = true; }
         };
 
@@ -105,7 +105,7 @@ public static class Editors
             if (err != null) return err;
             if (!p.IsPerson && string.IsNullOrWhiteSpace(p.Title)) return "Unvan zorunludur.";
             // A person passes with an empty first name only if Title is non-empty, which can no
-            // longer hold once line 91 has cleared it.
+            // longer hold once it has been cleared above.
             if (p.IsPerson && string.IsNullOrWhiteSpace(p.FirstName) && string.IsNullOrWhiteSpace(p.Title)) return "Ad zorunludur.";
             var d = (p.TaxNo ?? "").Trim();
             // An empty tax number is allowed; otherwise it must be exactly 10 or 11 digits, with
@@ -138,7 +138,7 @@ public static class Editors
                 a.Iban = a.Iban.Replace(" ", "").ToUpperInvariant();
                 // Throwing here aborts the save; Repo.Save below is never reached for an invalid
                 // IBAN.
-                if (!IbanValid(a.Iban)) throw new System.InvalidOperationException("IBAN geçersiz görünüyor (kontrol hanesi tutmuyor).");
+                if (!IbanValid(a.Iban)) throw new InvalidOperationException("IBAN geçersiz görünüyor (kontrol hanesi tutmuyor).");
             }
             Repo.Save(a);
         }, 640);
@@ -218,7 +218,7 @@ public static class Editors
         return Dialogs.EditAsync(e.Id == 0 ? "Yeni Masraf" : "Masraf", f, () =>
         {
             // The amount is checked at save time; throwing keeps the expense unsaved.
-            if (e.Amount <= 0) throw new System.InvalidOperationException("Tutar sıfırdan büyük olmalı.");
+            if (e.Amount <= 0) throw new InvalidOperationException("Tutar sıfırdan büyük olmalı.");
             Repo.Save(e);
         }, 600);
     }
