@@ -76,7 +76,7 @@ public partial class DocumentEditor : UserControl
         var info = Lookups.Info(doc.DocType);
         var title = doc.Id == 0 ? "Yeni " + info.Name : info.Name + " · " + doc.No;
         // Dialog height follows the shell window, less 40 pixels.
-        await Shell.ShowAsync(ed, title, 1400, (Shell.Window.ActualHeight) - 40,
+        await Shell.ShowAsync(ed, title, 1400, Shell.Window.ActualHeight - 40,
             info.HasParty ? "Barkod okutun ya da F2 ile ürün arayın · Satır silmek için Ctrl+Del"
                           : "F2 ürün ekler · Ctrl+Del satırı siler");
         // Reports true if any save succeeded, even when the dialog was later cancelled.
@@ -386,7 +386,7 @@ public partial class DocumentEditor : UserControl
         // Ctrl+S would save values that were typed but not yet written to the document.
         LinesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         if (Keyboard.FocusedElement is TextBox tb) tb.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-        // Documents in Giden or Nihai status can't be saved again; the method returns false
+        // Documents in Gonderildi or Basarili status can't be saved again; the method returns false
         // without touching the store.
         if (_doc.EStatus is EStatus.Gonderildi or EStatus.Basarili) { ErrorText.Text = "Gönderilmiş e-belge değiştirilemez."; return false; }
         // The unit column only writes UnitId, so the UBL unit code is refreshed from it here. If
