@@ -67,8 +67,8 @@ public sealed class SettingsView : ContentControl
         // ---- e-belge ----
         var urlHint = Dialogs.Text("", fontSize: 11.5, color: "TextFaintBrush");
         urlHint.TextWrapping = TextWrapping.Wrap;
-        var f2 = new FormBuilder(m);
-        f2.Combo("Entegratör", nameof(Model.Provider), new[]
+        var eDocForm = new FormBuilder(m);
+        eDocForm.Combo("Entegratör", nameof(Model.Provider), new[]
         {
             new Option( "None", "Yok"),
             new Option("Uyumsoft", "Uyumsoft"),
@@ -84,7 +84,7 @@ public sealed class SettingsView : ContentControl
             .Text("e-Arşiv seri öneki", nameof(Model.EArcPrefix), 1, maxLength: 3);
         // The hint text depends on both Provider and TestMode, so it is rebuilt on every form
         // change. It is also set once when the view is built.
-        f2.Changed += UpdateUrlHint;
+        eDocForm.Changed += UpdateUrlHint;
 
         var test = new Button
         {
@@ -314,8 +314,8 @@ public sealed class SettingsView : ContentControl
         };
 
         // ---- Genel ----
-        var o = new FormBuilder(m);
-        o.Text("Stok kodu başlangıcı", nameof(Model.CodeStart), 1, false,
+        var stockForm = new FormBuilder(m);
+        stockForm.Text("Stok kodu başlangıcı", nameof(Model.CodeStart), 1, false,
             "ör. 153.0001 — boş bırakılırsa otomatik kod verilmez");
         var left = new StackPanel();
         left.Children.Add(MakeCard("Firma Bilgileri", "Faturalarda satıcı bilgisi olarak kullanılır", f.Build(2)));
@@ -330,7 +330,7 @@ public sealed class SettingsView : ContentControl
         };
         var right = new StackPanel();
         right.Children.Add(MakeCard("Stok Ayarları",
-            "Yeni stok kartlarına, mevcut en büyük koddan devam eden otomatik kod verilir", o.Build(2)));
+            "Yeni stok kartlarına, mevcut en büyük koddan devam eden otomatik kod verilir", stockForm.Build(2)));
         right.Children.Add(MakeCard("POS Ayarları",
             "LordeVio satış politikası — tüm kasalar için ortak (veritabanında saklanır)", pos.Build(2)));
         right.Children.Add(MakeCard("Veritabanı",
@@ -375,7 +375,7 @@ public sealed class SettingsView : ContentControl
         xsltPage.Height = 460;
         var edoc = new StackPanel();
         edoc.Children.Add(MakeCard("e-Belge Entegrasyonu", "e-Fatura, e-Arşiv, ihracat ve yolcu beraber faturaları",
-            f2.Build(2), test));
+            eDocForm.Build(2), test));
         edoc.Children.Add(MakeCard("XSLT Şablonları",
             "Faturaya gömülen görünüm şablonları — alıcı faturayı bu tasarımla görür", xsltPage));
         var eDocTab = Scroll(edoc);
@@ -448,12 +448,11 @@ public sealed class SettingsView : ContentControl
 
         void UpdateUrlHint()
         {
-            var ubl = "Entegratör seçilmezse faturalar sadece yerelde tutulur; UBL XML dışa aktarılabilir.";
             urlHint.Text = m.Provider switch
             {
                 "Uyumsoft" => $"Boş bırakılırsa: {UyumsoftProvider.DefaultUrl(m.TestMode)}\nTest ortamı demo kullanıcısı: Uyumsoft / Uyumsoft",
                 "Mysoft" => $"Boş bırakılırsa: {MysoftProvider.DefaultUrl(m.TestMode)}\nKullanıcı bilgileri ve tenant Mysoft'tan alınır.",
-                _ => ubl
+                _ => "Entegratör seçilmezse faturalar sadece yerelde tutulur; UBL XML dışa aktarılabilir."
             };
         }
 
