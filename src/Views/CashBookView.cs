@@ -39,7 +39,7 @@ public sealed class CashBookView : ContentControl
         page = new GridPage("Kasa Defteri", "Hesap hareketleri ve yürüyen bakiye");
         combo.SelectionChanged += (_, _) => page.Reload();
         // Zero is the "all accounts" option, so it maps to null, meaning no account filter.
-        long? acc() => combo.SelectedItem is Option o && o.Value is long v && v != 0 ? v : null;
+        long? SelectedAccount() => combo.SelectedItem is Option o && o.Value is long v && v != 0 ? v : null;
         page.Filter(combo).Filter(range)
             .ToolButton("+ Tahsilat", () => New(CashMoveKind.Tahsilat))
             .ToolButton("+ Ödeme", () => New(CashMoveKind.Odeme))
@@ -52,7 +52,7 @@ public sealed class CashBookView : ContentControl
             .Col("Vade", nameof(CashMove.DueDate), 100, "dd.MM.yyyy")
             .Money("Giriş", nameof(CashMove.In), 120).Money("Çıkış", nameof(CashMove.Out), 120)
             .Money("Bakiye", nameof(CashMove.RunningBalance), 130, colored: true)
-            .Load(_ => Repo.CashMoves(acc(), range.From, range.To))
+            .Load(_ => Repo.CashMoves(SelectedAccount(), range.From, range.To))
             .OnEdit(async o =>
             {
                 var m = (CashMove)o;
@@ -75,13 +75,13 @@ public sealed class CashBookView : ContentControl
                 var rows = items.Cast<CashMove>().Where(m => m.Id != 0).ToList();
                 var last = items.Cast<CashMove>().LastOrDefault();
                 return $"{rows.Count} hareket  ·  Giriş: {rows.Sum(m => m.In):N2}  ·  Çıkış: {rows.Sum(m => m.Out):N2}"
-                    + (acc() is not null && last is not null ? $"  ·  Dönem sonu bakiye: {last.RunningBalance:N2}" : "");
+                    + (SelectedAccount() is not null && last is not null ? $"  ·  Dönem sonu bakiye: {last.RunningBalance:N2}" : "");
             });
 
         async Task New(CashMoveKind kind)
         {
             // With no account filter, AccountId starts at 0.
-            if (await Editors.CashMove(new CashMove { Kind = kind, AccountId = acc() ?? 0 })) page.Reload();
+            if (await Editors.CashMove(new CashMove { Kind = kind, AccountId = SelectedAccount() ?? 0 })) page.Reload();
         }
         Content = page;
     }

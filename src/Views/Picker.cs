@@ -72,7 +72,7 @@ public static class Picker
         // captured by the search lambda, so changing it changes later searches.
         var filter = kind == PartyKind.Her_Ikisi ? null : kind;
 
-        FrameworkElement header(Action refresh)
+        FrameworkElement KindBar(Action refresh)
         {
             var bar = new WrapPanel { Margin = new Thickness(0, 0, 0, 10) };
             foreach (var (text, k) in new (string, PartyKind?)[] { ("Tümü", null), ("Müşteriler", PartyKind.Musteri), ("Tedarikçiler", PartyKind.Tedarikci) })
@@ -106,7 +106,7 @@ public static class Picker
             };
             return bar;
         }
-        return PickCoreAsync("Cari Seç", s => Repo.Parties(filter, s).Where(p => p.IsActive), initial, header,
+        return PickCoreAsync("Cari Seç", s => Repo.Parties(filter, s).Where(p => p.IsActive), initial, KindBar,
             ("Kod", "Code", 90, null), ("Unvan", "Title", 0, null), ("Tür", "KindText", 130, null),
             ("VKN/TCKN", "TaxNo", 120, null), ("Şehir", "City", 110, null), ("Bakiye", "Balance", 120, "N2"));
     }
