@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace LordeVio.Models;
 
-public partial class StokHareketi : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+public partial class StokHareketi : ObservableObject
 {
     /// <summary>
     /// Each [ObservableProperty] field gets a generated public property that raises change
