@@ -27,7 +27,7 @@ public static class ThemeManager
 
     /// <summary>
     /// Pencere başlık çubuğunu aktif temaya göre boyar (DWM): koyu modda koyu zemin;
-    /// ışık modunda beyaz zemin.
+    /// açık modda beyaz zemin.
     /// </summary>
     public static void ApplyTitleBar(Window w)
     {
