@@ -282,9 +282,9 @@ public static class SelfTest
             && Repo.GetSetting("Pos.RequirePriceForUnpricedProducts") == "0");
 
         // PIN özeti: SHA-256(salt + ":" + PIN), büyük harfli onaltılık; salt 32 karakter
-        var (hA, salt) = PosRepo.HashPin("1234");
+        var (hash, salt) = PosRepo.HashPin("1234");
         var hExpect = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(salt + ":1234")));
-        Check("PIN özeti biçimi", salt.Length == 32 && hA.Length == 64 && hA == hExpect && hA == hA.ToUpperInvariant()
+        Check("PIN özeti biçimi", salt.Length == 32 && hash.Length == 64 && hash == hExpect && hash == hash.ToUpperInvariant()
             && salt == salt.ToUpperInvariant());
         Check("PIN özeti bilinen değer", PosRepo.PinHashOf("00112233445566778899AABBCCDDEEFF", "0000")
             == Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("00112233445566778899AABBCCDDEEFF:0000"))));
@@ -294,12 +294,12 @@ public static class SelfTest
         // Kasiyer: oluşturma → özetli kayıt → yeniden açıp PIN doğrula; düzenlemede PIN yoksa korunur
         var cashier = new Cashier { Name = "Test Kasiyer", Role = "Yönetici", NewPin = "4321", CanApplyDiscount = true, MaxDiscountPercent = 15 };
         PosRepo.Save(cashier);
-        var cRe = PosRepo.Cashier(cashier.Id);
-        Check("kasiyer kaydı + PIN doğrulama", cRe!.HasPin && PosRepo.VerifyPin(cRe, "4321") && !PosRepo.VerifyPin(cRe, "1234")
-            && cRe.WarehouseId is null && cRe.Role == "Yönetici" && cRe.MaxDiscountPercent == 15);
-        string? hBefore = cRe.PinHash;
-        cRe.Name = "Test Kasiyer 2";
-        PosRepo.Save(cRe);
+        var reloaded = PosRepo.Cashier(cashier.Id);
+        Check("kasiyer kaydı + PIN doğrulama", reloaded!.HasPin && PosRepo.VerifyPin(reloaded, "4321") && !PosRepo.VerifyPin(reloaded, "1234")
+            && reloaded.WarehouseId is null && reloaded.Role == "Yönetici" && reloaded.MaxDiscountPercent == 15);
+        string? hBefore = reloaded.PinHash;
+        reloaded.Name = "Test Kasiyer 2";
+        PosRepo.Save(reloaded);
         Check("PIN boşsa korunur", PosRepo.Cashier(cashier.Id)!.PinHash == hBefore);
         bool requireFirstSet = false;
         try { PosRepo.Save(new Cashier { Name = "PIN'siz" }); } catch (InvalidOperationException) { requireFirstSet = true; }
@@ -457,13 +457,13 @@ public static class SelfTest
                 var rws = ReportsView.ToRows(d, d.Run(pp));              // hata fırlatırsa test başarısız olur
                 Check($"rapor çalışır: {d.Title} ({rws.Count} satır)", true);
             }
-        var sBp = ReportsView.Definitions("sales").First(d => d.Key == "salesByProduct");
-        var rows = ReportsView.ToRows(sBp, sBp.Run(new RP(f, ReportRepo.Bucket.Gun, 10, true, 90)));
-        string csv = ReportsView.ToCsv(sBp, rows);
+        var salesByProduct = ReportsView.Definitions("sales").First(d => d.Key == "salesByProduct");
+        var rows = ReportsView.ToRows(salesByProduct, salesByProduct.Run(new RP(f, ReportRepo.Bucket.Gun, 10, true, 90)));
+        string csv = ReportsView.ToCsv(salesByProduct, rows);
         Check("rapor: CSV (; ayraç, ondalık virgül, toplam satırı)", csv.StartsWith("Kod;Ürün;Birim;Miktar;Tutar;KDV;Toplam;Pay %")
             && csv.Contains("RPR1;Rapor Ürünü;Adet;6,00;600,00;120,00;720,00;100")
             && csv.Contains("TOPLAM;;;6,00;600,00;120,00;720,00;100"));
-        Check("rapor: HTML yazdırma", ReportsView.ToHtml(sBp, rows, "test").Contains("600,00"));
+        Check("rapor: HTML yazdırma", ReportsView.ToHtml(salesByProduct, rows, "test").Contains("600,00"));
     }
     internal static void SaveDocument(DocType t, long party, DateTime date, decimal qty, decimal price, decimal vat = 20m, long? product = null)
     {
