@@ -149,7 +149,7 @@ namespace BelvoRo.Services
             // carrying the HTTP status and at most 300 characters of the text, so the caller sees
             // something readable instead of a parser error.
             try { root = XElement.Parse(text); }
-            catch { throw new InvalidOperationException($"Uyumsoft beklenmeyen yanıt döndü ({(int)resp.StatusCode}): {Trim(text)}"); }
+            catch { throw new InvalidOperationException($"Uyumsoft beklenmeyen yanıt döndü ({(int)resp.StatusCode}): {Truncate(text)}"); }
 
             // SOAP faults are matched by local name only, so the check works whatever prefix or
             // envelope version the service answers with; a fault is turned into an exception
@@ -163,7 +163,7 @@ namespace BelvoRo.Services
             return root.Descendants().First(e => e.Name.LocalName == action + "Result");
         }
 
-        private static string Trim(string s) => s.Length > 300 ? s[..300] + "…" : s;
+        private static string Truncate(string s) => s.Length > 300 ? s[..300] + "…" : s;
 
         private static SendResult ToResult(XElement r, string okMessage)
         {
