@@ -122,6 +122,29 @@ public class StartTests : TestDb
     }
 
     [Fact]
+    public void UserPrefs_FileThatDoesNotParseIsRewrittenBySet()
+    {
+        var prev = UserPrefs.FilePath;
+        try
+        {
+            UserPrefs.FilePath = Path.Combine(Dir, "bozuk", "prefs.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(UserPrefs.FilePath)!);
+            File.WriteAllText(UserPrefs.FilePath, "{ bozuk json");
+            UserPrefs.Reload();
+
+            UserPrefs.Set("Rapor", "RF1");
+            UserPrefs.Reload();
+
+            Assert.Equal("RF1", UserPrefs.Get("Rapor"));
+        }
+        finally
+        {
+            UserPrefs.FilePath = prev;
+            UserPrefs.Reload();
+        }
+    }
+
+    [Fact]
     public void Ini_WriteKeepsCommentsAndOtherSections()
     {
         var ini = Path.Combine(Dir, "test.ini");

@@ -74,14 +74,15 @@ public static class UserPrefs
         if (_cache != null) return _cache;
         try
         {
-            // Unreadable or malformed JSON, or a literal null, yields an empty dictionary, so
-            // callers fall back to their defaults; a read failure is not cached, so the next call
-            // reads the file again.
+            // Malformed JSON or a literal null yields an empty dictionary, so callers fall back to
+            // their defaults and the next Set writes a fresh file; an I/O error while reading (a
+            // locked file) is not cached, so the next call reads the file again.
             _cache = File.Exists(FilePath)
                 ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath)) ?? new()
                 : new Dictionary<string, string>();
         }
-        catch { return new Dictionary<string, string>(); }
+        catch (IOException) { return new Dictionary<string, string>(); }
+        catch { _cache = new Dictionary<string, string>(); }
         return _cache;
     }
 }
